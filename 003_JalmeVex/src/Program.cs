@@ -18,7 +18,8 @@ namespace JalmeVex
             "appdata.db",
             "logs",
             "install-config.ini",
-            "JalmeVex.exe"
+            "JalmeVex.exe",
+            "UpdateFailure.log"
         };
 
         // Give the main app 2 minutes to exit before giving up, rather than hanging forever
@@ -35,8 +36,8 @@ namespace JalmeVex
 
         private static int Main(string[] args)
         {
-            // BaseDirectory is the updater's own folder, so the log sits in the install directory.
-            // It is among the kept entries only when the updater runs from there.
+            // BaseDirectory is the updater's own folder, so the log sits in the install directory,
+            // where it is among the kept entries.
             _failureLogPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdateFailure.log");
 
             // args[2] must parse as an int process ID. Extra arguments beyond the third are
