@@ -139,7 +139,16 @@ public static class FocusRing
         /// </summary>
         private void PaintBorder()
         {
-            IntPtr hdc = GetWindowDC(_control.Handle);
+            IntPtr hdc;
+            try
+            {
+                hdc = GetWindowDC(_control.Handle);
+            }
+            catch (Exception ex) when (ex is EntryPointNotFoundException or DllNotFoundException)
+            {
+                // Without user32 (Mono) there is no window DC: the control keeps its own border.
+                hdc = IntPtr.Zero;
+            }
             if (hdc == IntPtr.Zero)
             {
                 return;

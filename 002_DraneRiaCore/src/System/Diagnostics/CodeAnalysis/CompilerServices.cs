@@ -38,3 +38,11 @@ namespace System.Runtime.CompilerServices
     {
     }
 }
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>Reserved for the compiler: marks init-only setters, which net48 does not define.</summary>
+    internal static class IsExternalInit
+    {
+    }
+}
