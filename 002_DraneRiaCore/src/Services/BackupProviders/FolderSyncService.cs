@@ -163,7 +163,7 @@ namespace DraneRia.Core.Services.BackupProviders
 
                 if (succeeded)
                 {
-                    if (action == SyncFileAction.Add)
+                    if (action == SyncFileAction.Added)
                     {
                         added++;
                     }
@@ -172,7 +172,7 @@ namespace DraneRia.Core.Services.BackupProviders
                         updated++;
                     }
 
-                    detailLines.Add($"{(action == SyncFileAction.Add ? "Added" : "Updated")}\t{relativePath}\t{sourceSize}\t{sourceTimeUtc:o}");
+                    detailLines.Add($"{(action == SyncFileAction.Added ? "Added" : "Updated")}\t{relativePath}\t{sourceSize}\t{sourceTimeUtc:o}");
                 }
                 else
                 {

@@ -1,0 +1,9 @@
+namespace DraneRia.Core.Services.DataGuardian;
+
+public enum GuardFileEventKind
+{
+    Created,
+    Changed,
+    Deleted,
+    Renamed
+}
