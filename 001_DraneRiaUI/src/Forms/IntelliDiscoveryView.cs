@@ -1552,12 +1552,12 @@ namespace DraneRia.UI.Forms
             {
                 return new JobAddEditDialog(_jobRepository, _appSettingsRepository, _databaseConnectionTester,
                     _networkFolderConnectionTester, _ftpConnectionTester, _legacyBackupFileCleanupService, null,
-                    _localizationService, prefillSourcePath: row.PathOrServerInstance);
+                    _localizationService, prefillSourceFolder: row.PathOrServerInstance);
             }
             return new JobAddEditDialog(_jobRepository, _appSettingsRepository, _databaseConnectionTester,
                 _networkFolderConnectionTester, _ftpConnectionTester, _legacyBackupFileCleanupService, null,
                 _localizationService, prefillJobType: GetPrefillJobType(row.ItemType),
-                prefillServerOrHost: row.PathOrServerInstance, prefillDatabaseName: row.DatabaseName);
+                prefillServerName: row.PathOrServerInstance, prefillDatabaseName: row.DatabaseName);
         }
 
         private static string GetPrefillJobType(string itemType)

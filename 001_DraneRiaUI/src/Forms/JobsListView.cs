@@ -1829,7 +1829,7 @@ namespace DraneRia.UI.Forms
                     {
                         continue;
                     }
-                    JobExecutionOutcome outcome = await _jobSchedulerService.ExecuteJobAsync(job, isManual: true);
+                    JobExecutionOutcome outcome = await _jobSchedulerService.ExecuteJobAsync(job, isManualRun: true);
                     if (outcome.Success)
                     {
                         succeeded++;

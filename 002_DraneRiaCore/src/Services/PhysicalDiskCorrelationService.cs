@@ -72,7 +72,8 @@ public static class PhysicalDiskCorrelationService
         }
         catch (Exception ex) when (ex is ManagementException or UnauthorizedAccessException
                                      or System.Runtime.InteropServices.COMException
-                                     or FormatException or InvalidCastException)
+                                     or FormatException or InvalidCastException
+                                     or NotImplementedException)
         {
             // No WMI, no logical-disk access for this account, or a malformed/empty number — a fail-safe
             // null rather than asserting the two locations are the same physical disk when the signal was

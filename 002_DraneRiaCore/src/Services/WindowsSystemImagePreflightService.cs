@@ -111,7 +111,7 @@ public static class WindowsSystemImagePreflightService
             }
         }
         catch (Exception ex) when (ex is ManagementException or System.UnauthorizedAccessException
-            or System.Runtime.InteropServices.COMException)
+            or System.Runtime.InteropServices.COMException or NotImplementedException)
         {
             // Treated the same as "couldn't determine", not an error propagated to the caller —
             // ProductType is purely informational alongside the actual wbadmin probe below.
