@@ -359,30 +359,30 @@ public sealed class ActivationView : DorrarelDialog
         // here and do not come from the license state.
         return _currentState.State switch
         {
-            LicenseState.Expired =>
+            LicenseState.LicenseExpiredBlocked =>
                 ("Renew Your License",
                     $"Your license expired and the {gateCompleteExpiredDays}-day grace period has ended — " +
                     "scheduled backups have stopped running. Paste a new License Key " +
                     "below to resume, or generate a Machine Request Code if you need a new one."),
 
-            LicenseState.Error =>
+            LicenseState.LicenseKeyInvalid =>
                 ("License Error",
                     _currentState.ValidationResult?.FailureDetail ??
                     "The stored License Key could not be validated. Paste a corrected License Key below, " +
                     "or generate a new Machine Request Code."),
 
-            LicenseState.Trial =>
+            LicenseState.TrialActive =>
                 ("Activate DORRAREL",
                     $"You're on the {14}-day trial with {_currentState.TrialDaysRemaining} day(s) remaining. " +
                     "Paste a License Key below to activate now, or use \"Copy Machine Request Code\" " +
                     "to request one from Teltalix Solutions Global."),
 
-            LicenseState.ExpiringSoon =>
+            LicenseState.LicenseExpiringSoon =>
                 ("Renew Your License",
                     $"Your license expires in {_currentState.ExpiringSoonDaysRemaining} day(s). " +
                     "Paste a renewed License Key below, or generate a Machine Request Code if you need one."),
 
-            LicenseState.RenewalPeriod =>
+            LicenseState.LicenseExpiredInGracePeriod =>
                 ("Renew Your License",
                     $"Your license expired {_currentState.DaysPastExpiry} day(s) ago and is in the " +
                     "renewal grace period. Paste a renewed License Key below to restore full licensing."),
@@ -556,11 +556,11 @@ public sealed class ActivationView : DorrarelDialog
     /// </summary>
     private static string GetFailureMessage(LicenseValidationResult result) => result.FailureReason switch
     {
-        LicenseFailureReason.MalformedFormat => "This doesn't look like a valid License Key. " + result.FailureDetail,
-        LicenseFailureReason.InvalidSignature => result.FailureDetail ?? "This License Key's signature is invalid.",
+        LicenseFailureReason.MalformedLicenseKey => "This doesn't look like a valid License Key. " + result.FailureDetail,
+        LicenseFailureReason.SignatureMismatch => result.FailureDetail ?? "This License Key's signature is invalid.",
         LicenseFailureReason.Expired => "This License Key has already expired. " + result.FailureDetail +
             " Contact Teltalix Solutions Global for a renewed key.",
-        LicenseFailureReason.WrongMachine => result.FailureDetail ?? "This License Key was issued for a different machine.",
+        LicenseFailureReason.MachineMismatch => result.FailureDetail ?? "This License Key was issued for a different machine.",
         _ => "This License Key could not be validated."
     };
 

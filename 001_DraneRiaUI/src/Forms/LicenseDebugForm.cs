@@ -234,7 +234,8 @@ namespace DraneRia.UI.Forms
                 $"  CompanyName: {result.CompanyName ?? "(not parsed)"}\r\n" +
                 $"  LicenseId: {result.LicenseId ?? "(not parsed)"}\r\n" +
                 $"  IssuedDateUtc: {(result.IssuedDateUtc.HasValue ? result.IssuedDateUtc.Value.ToString("O") : "(not parsed)")}\r\n" +
-                $"  ExpiryDateUtc: {(result.ExpiryDateUtc.HasValue ? result.ExpiryDateUtc.Value.ToString("O") : "(not parsed)")}\r\n\r\n" +
+                $"  ExpiryDateUtc: {(result.ExpiryDateUtc.HasValue ? result.ExpiryDateUtc.Value.ToString("O") : "(not parsed)")}\r\n" +
+                $"  HardwareFingerprint: {result.HardwareFingerprint ?? "(not parsed)"}\r\n\r\n" +
                 $"This machine's current hardware fingerprint (compared against the payload's HardwareFingerprint field above):\r\n" +
                 $"  {localFingerprint}";
         }

@@ -900,7 +900,7 @@ namespace DraneRia.UI.Forms
         {
             // Trial is handled before the identity text is built, so the trial banner never shows
             // the license holder or expiry.
-            if (stateResult.State == LicenseState.Trial)
+            if (stateResult.State == LicenseState.TrialActive)
             {
                 SetBannerContent(
                     $"Trial: {stateResult.TrialDaysRemaining} day(s) remaining",
@@ -922,11 +922,11 @@ namespace DraneRia.UI.Forms
             string text;
             switch (stateResult.State)
             {
-                case LicenseState.ActiveSubscription:
+                case LicenseState.LicenseExpiringSoon:
                     text = $"{identity} · {FormatExpiryClause(expiry)}";
                     SetBannerContent(text, "Manage License", AppColors.StatusWarningBackground, AppColors.StatusWarningText);
                     break;
-                case LicenseState.Grace:
+                case LicenseState.LicenseExpiredInGracePeriod:
                     text = $"{identity} · {FormatExpiryClause(expiry)} · access ends in {stateResult.GracePeriodDaysRemaining} day(s) unless renewed";
                     SetBannerContent(text, "Renew Now", AppColors.StatusFailedBackground, AppColors.StatusFailedText);
                     break;

@@ -85,7 +85,7 @@ public static class HardwareFingerprintService
             }
             return null;
         }
-        catch (Exception ex) when (ex is ManagementException || ex is UnauthorizedAccessException || ex is System.Runtime.InteropServices.COMException)
+        catch (Exception ex) when (ex is ManagementException || ex is UnauthorizedAccessException || ex is System.Runtime.InteropServices.COMException || ex is NotImplementedException)
         {
             fileLogger?.Log($"HardwareFingerprintService: WMI query for {wmiClass}.{propertyName} failed ({ex.GetType().Name}: {ex.Message}).");
             return null;
