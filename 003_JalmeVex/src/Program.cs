@@ -148,8 +148,15 @@ namespace JalmeVex
 
             using (process)
             {
-                // 2 minutes becomes 120000 ms, well within the int range WaitForExit takes.
-                return process.WaitForExit((int)MainProcessExitTimeout.TotalMilliseconds);
+                // HasExited is polled rather than WaitForExit(timeout) called, because Mono's
+                // WaitForExit returns false at once for a process this one did not start.
+                DateTime deadline = DateTime.UtcNow + MainProcessExitTimeout;
+                while (!process.HasExited)
+                {
+                    if (DateTime.UtcNow >= deadline) return false;
+                    Thread.Sleep(250);
+                }
+                return true;
             }
         }
 

@@ -31,6 +31,20 @@ public class JalmeVexTests : IDisposable
         try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
     }
 
+    [Fact]
+    public void WaitsForTheRunningProgramToExitBeforeTouchingTheInstall()
+    {
+        File.WriteAllText(Path.Combine(_staging, "Dorrarel.exe"), "new exe");
+        using Process running = Process.Start(new ProcessStartInfo("sleep", "2") { UseShellExecute = false })!;
+        var watch = Stopwatch.StartNew();
+
+        RunUpdater(_staging, _install, running.Id.ToString());
+
+        Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(1.5));
+        Assert.DoesNotContain("did not exit", FailureLog);
+        Assert.Contains("Rolled back application files to the previous version.", FailureLog);
+    }
+
     private int RunUpdater(params string[] args)
     {
         string exe = Path.Combine(_install, "JalmeVex.exe");
