@@ -54,7 +54,7 @@ namespace DraneRia.UI.Forms
             // job-less dialog needs less height.
             ClientSize = new Size(480, job is null ? 300 : 340);
             BackColor = Color.White;
-            Font = AppFonts.Regular();
+            Font = AppFonts.Regular(9.5f);
 
             BuildLayout();
         }
@@ -142,7 +142,7 @@ namespace DraneRia.UI.Forms
             stack.Controls.Add(new Label
             {
                 Text = "Password",
-                Font = AppFonts.Bold(),
+                Font = AppFonts.Bold(9.5f),
                 AutoSize = true,
                 ForeColor = AppColors.BodyText,
                 Margin = new Padding(0, 0, 0, 4)

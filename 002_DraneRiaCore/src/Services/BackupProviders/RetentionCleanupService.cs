@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security;
 using System.Text.RegularExpressions;
 using DraneRia.Core.Models;
+using DraneRia.Core.Services.Encryption;
 
 namespace DraneRia.Core.Services.BackupProviders
 {
@@ -272,9 +273,13 @@ namespace DraneRia.Core.Services.BackupProviders
             }
 
             // Compressed ZIP storage overrides the job type, so a ZIP-stored database job is
-            // matched only as .zip.
+            // matched only as .zip, or as .zip.genxenc once encrypted; the job's current form comes
+            // first because restore looks only at the first pattern.
+            string encryptedZip = ".zip" + EncryptedRestoreCoordinator.EncryptedExtension;
             return job.StorageFormat == "CompressedZip"
-                ? new[] { BackupArtifactNaming.BuildOwnedGlob(job, ".zip") }
+                ? job.EncryptionEnabled
+                    ? new[] { BackupArtifactNaming.BuildOwnedGlob(job, encryptedZip), BackupArtifactNaming.BuildOwnedGlob(job, ".zip") }
+                    : new[] { BackupArtifactNaming.BuildOwnedGlob(job, ".zip"), BackupArtifactNaming.BuildOwnedGlob(job, encryptedZip) }
                 : job.JobType switch
                 {
                     "MS SQL Server" => new[] { BackupArtifactNaming.BuildOwnedGlob(job, ".bak") },
@@ -662,7 +667,8 @@ namespace DraneRia.Core.Services.BackupProviders
             string extension = Path.GetExtension(path);
             if (job.StorageFormat == "CompressedZip")
             {
-                return extension.Equals(".zip", StringComparison.OrdinalIgnoreCase);
+                return extension.Equals(".zip", StringComparison.OrdinalIgnoreCase)
+                    || path.EndsWith(".zip" + EncryptedRestoreCoordinator.EncryptedExtension, StringComparison.OrdinalIgnoreCase);
             }
 
             return job.JobType switch

@@ -8,7 +8,7 @@ namespace DraneRia.Core.Services.Encryption;
 
 public static class EncryptedRestoreCoordinator
 {
-    const string EncryptedExtension = ".genxenc";
+    public const string EncryptedExtension = ".genxenc";
 
     // Builds a temp output path in its own folder under the system temp directory whose name is derived by
     // stripping .genxenc from the encrypted filename (so a decrypted ".sql.json.gz.genxenc" yields ".sql.json.gz").
