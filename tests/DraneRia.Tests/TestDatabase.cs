@@ -1,5 +1,8 @@
 using DraneRia.Core.Data;
 
+// Tests drive timers, file watchers and WinForms message loops: one at a time keeps their timing honest.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DraneRia.Tests;
 
 /// <summary>A fresh appdata.db in its own temp folder, created as the program's start creates it.</summary>
