@@ -23,7 +23,7 @@ namespace DraneRia.Core.Services
                 }
                 return false;
             }
-            catch (Exception ex) when (ex is ManagementException || ex is UnauthorizedAccessException || ex is System.Runtime.InteropServices.COMException)
+            catch (Exception ex) when (ex is ManagementException || ex is UnauthorizedAccessException || ex is System.Runtime.InteropServices.COMException || ex is NotImplementedException)
             {
                 fileLogger?.Log($"DomainJoinDetector: WMI query for Win32_ComputerSystem.PartOfDomain failed ({ex.GetType().Name}: {ex.Message}) — treating as not domain-joined (the more conservative choice: keeps the already-confirmed-working WNetAddConnection2 path rather than guessing this machine needs impersonation).");
                 return false;

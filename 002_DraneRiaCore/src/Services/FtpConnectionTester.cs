@@ -32,7 +32,7 @@ namespace DraneRia.Core.Services
                 }
                 return TestFtpOrFtps(protocol, host, port ?? 21, username, plainTextPassword, passiveMode);
             }
-            catch (Exception ex) when (ex is SshException || ex is System.Net.Sockets.SocketException || ex is WebException || ex is System.IO.IOException)
+            catch (Exception ex) when (ex is SshException || ex is System.Net.Sockets.SocketException || ex is WebException || ex is System.IO.IOException || ex is System.Security.Authentication.AuthenticationException)
             {
                 return Fail(ex.Message);
             }
