@@ -14,7 +14,7 @@ id "$USER_NAME" >/dev/null 2>&1 || useradd -M -s /bin/bash "$USER_NAME"
 echo "$USER_NAME:$PASSWORD" | chpasswd
 mkdir -p "$DIR/home" "$DIR/empty"
 chown "$USER_NAME" "$DIR/home"
-usermod -d "$DIR/home" "$USER_NAME" 2>/dev/null
+usermod -d "$DIR/home" "$USER_NAME" >/dev/null
 
 if [ ! -f "$DIR/cert.pem" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 \
