@@ -22,7 +22,7 @@ public static class FileExtensionCatalog
         ".mp3", ".m4a", ".aac", ".flac", ".ogg", ".wma", ".mp4", ".m4v", ".mov", ".avi", ".mkv", ".wmv", ".webm",
         ".zip", ".7z", ".rar", ".gz", ".tgz", ".tar", ".bz2", ".xz", ".cab", ".iso",
         ".exe", ".dll", ".msi", ".sys", ".lnk", ".url", ".tmp", ".bak", ".old",
-        ".db", ".sqlite", ".mdb", ".accdb", ".mdf", ".ldf", ".dmp", ".backup", ".dat",
+        ".genxenc", ".db", ".sqlite", ".mdb", ".accdb", ".mdf", ".ldf", ".dmp", ".backup", ".dat",
         ".xaml", ".resx", ".sln", ".csproj", ".config", ".pdb", ".jar", ".class", ".php", ".rb", ".go", ".rs"
     };
 
