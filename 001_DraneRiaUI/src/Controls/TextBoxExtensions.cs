@@ -15,6 +15,8 @@ internal static class TextBoxExtensions
     {
         // Reading Handle creates the window if needed. A zero wParam hides the hint while the box
         // has focus.
-        SendMessage(textBox.Handle, EM_SETCUE, IntPtr.Zero, placeholderText);
+        // Mono's user32 stand-in (libMonoSupportW) has no SendMessageW: the box then shows no hint.
+        try { SendMessage(textBox.Handle, EM_SETCUE, IntPtr.Zero, placeholderText); }
+        catch (EntryPointNotFoundException) { }
     }
 }
