@@ -13,6 +13,8 @@ namespace DraneRia.UI.Rendering
             // Selected rows take these colours from the default style, so the per-row hover tint
             // below never shows on them.
             grid.DefaultCellStyle.SelectionForeColor = AppColors.Ink70;
+            // Windows draws a cell style without a font in the grid's font; Mono throws instead.
+            grid.DefaultCellStyle.Font ??= grid.Font;
 
             // Subtle full-row hover tint — independent of selection, so the user sees a
             // light wash when the pointer lingers over a non-selected row.
