@@ -75,8 +75,15 @@ public sealed class DialogTitleBar : Panel
 
             // The control took mouse capture on the press; releasing it lets the system move loop
             // own the mouse.
-            ReleaseCapture();
-            SendMessage(owner.Handle, WmNcLButtonDown, (nint)HtCaption, 0);
+            try
+            {
+                ReleaseCapture();
+                SendMessage(owner.Handle, WmNcLButtonDown, (nint)HtCaption, 0);
+            }
+            catch (Exception ex) when (ex is EntryPointNotFoundException or DllNotFoundException)
+            {
+                // Without user32 (Mono) there is no system move loop: the dialog stays put.
+            }
         }
     }
 }

@@ -42,6 +42,18 @@ public sealed class TrayIconController : IDisposable
     [DllImport("user32.dll")]
     private static extern bool DestroyIcon(IntPtr handle);
 
+    /// <summary>Without user32 (Mono) there is no handle to destroy apart from what Dispose frees.</summary>
+    private static void DestroyIconHandle(IntPtr handle)
+    {
+        try
+        {
+            DestroyIcon(handle);
+        }
+        catch (Exception ex) when (ex is EntryPointNotFoundException or DllNotFoundException)
+        {
+        }
+    }
+
     public bool ExitRequested { get; private set; }
 
     public TrayIconController(
@@ -268,7 +280,7 @@ public sealed class TrayIconController : IDisposable
         // release.
         if (previousBadgeIcon is not null)
         {
-            DestroyIcon(previousBadgeIcon.Handle);
+            DestroyIconHandle(previousBadgeIcon.Handle);
             previousBadgeIcon.Dispose();
         }
     }
@@ -356,7 +368,7 @@ public sealed class TrayIconController : IDisposable
         _trayIconHandle.Dispose();
         if (_currentBadgeIcon is not null)
         {
-            DestroyIcon(_currentBadgeIcon.Handle);
+            DestroyIconHandle(_currentBadgeIcon.Handle);
             _currentBadgeIcon.Dispose();
         }
 
