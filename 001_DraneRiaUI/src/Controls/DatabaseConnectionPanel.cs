@@ -211,6 +211,7 @@ public sealed class DatabaseConnectionPanel : FlowLayoutPanel
             {
                 JobType = ProbeJobType,
                 ServerName = ServerName,
+                DbPort = Port,
                 UseWindowsAuth = UseWindowsAuth,
                 DbUsername = UseWindowsAuth ? null : Username
             };

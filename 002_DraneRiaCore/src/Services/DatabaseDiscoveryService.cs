@@ -73,7 +73,7 @@ namespace DraneRia.Core.Services
                 DatabaseConnectionTestResult result;
                 try
                 {
-                    result = await _databaseConnectionTester.TestConnectionAsync(job);
+                    result = await _databaseConnectionTester.TestConnectionAsync(job, null);
                 }
                 catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
                 {

@@ -185,7 +185,8 @@ public sealed class RestoreExecutionService
             var (capped, resolvedDetailLogFilePath) = EventLogFieldCapper.CapEventDetails(
                 $"Restore ({restoreType}) from {sourceDescription}: {result.Message}",
                 _fileLogger,
-                "restore-" + restoreType);
+                "restore-" + restoreType,
+                result.DetailLogFilePath);
             detailLogFilePath = resolvedDetailLogFilePath;
             _eventLogRepository.Add(new EventLogEntry
             {

@@ -111,13 +111,13 @@ public sealed class SqlServerBackupProvider : IBackupProvider
                         $"Backup completed successfully for {databaseNames.Count} database(s), {DisplayFormatting.FormatSize(result.SizeBytes)} transferred to {result.ZipPath}";
 
                     return result.CleanupSucceeded
-                        ? BackupResult.Ok(message, result.SizeBytes, stopwatch.Elapsed, result.ZipPath)
+                        ? BackupResult.Ok(message, result.SizeBytes, stopwatch.Elapsed, [result.ZipPath])
                         : BackupResult.Warn(
                             message + ". " + result.CleanupWarning,
                             result.SizeBytes,
                             stopwatch.Elapsed,
                             "Check if another application (sync tool, antivirus) is using the temporary file; verify it can be deleted manually if it persists.",
-                            result.ZipPath);
+                            [result.ZipPath]);
                 }
 
                 long totalSize = bakPaths.Sum(path => new FileInfo(path).Length);

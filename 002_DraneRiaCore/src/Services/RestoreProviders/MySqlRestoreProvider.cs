@@ -5,6 +5,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using DraneRia.Core.Models;
+using DraneRia.Core.Services.BackupProviders;
+using MySqlConnector;
 
 namespace DraneRia.Core.Services.RestoreProviders
 {
@@ -68,6 +71,11 @@ namespace DraneRia.Core.Services.RestoreProviders
                         sqlPath = request.SourcePath;
                     }
 
+                    // mysql connects to the database it restores into, so a new one is created
+                    // first; this fails when a database of that name already exists.
+                    if (request.IsNewDatabase)
+                        await CreateDatabaseAsync(request);
+
                     // Marks the end of the extraction phase (40) or the start (0) before switching
                     // to indeterminate progress.
                     progress?.Report(isZip ? ExtractPhaseWeightPercent : 0);
@@ -104,6 +112,18 @@ namespace DraneRia.Core.Services.RestoreProviders
             {
                 await TryDeleteTempExtractDirAsync(tempExtractDir);
             }
+        }
+
+        private static async Task CreateDatabaseAsync(MySqlRestoreRequest request)
+        {
+            var probeJob = new Job { ServerName = request.ServerName, DbPort = request.Port, DbUsername = request.Username };
+            using var connection = new MySqlConnection(MySqlConnectionStringHelper.Build(probeJob, request.PlainTextPassword));
+            await connection.OpenAsync();
+
+            using var command = connection.CreateCommand();
+            // A database name cannot be a parameter, so it is quoted with its backticks doubled.
+            command.CommandText = $"CREATE DATABASE `{request.SourceDatabaseInDump.Replace("`", "``")}`;";
+            await command.ExecuteNonQueryAsync();
         }
 
         private static string BuildMysqlArguments(MySqlRestoreRequest request)

@@ -32,9 +32,10 @@ namespace DraneRia.Core.Services.RestoreProviders
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
-        /// Oracle-supplied accounts excluded from detection, compared case-insensitively.
+        /// Oracle-supplied accounts excluded from detection and from Test Connection's schema list
+        /// (OracleSystemSchemaFilter), compared case-insensitively.
         /// </summary>
-        private static readonly HashSet<string> SystemSchemaNames = new(System.StringComparer.OrdinalIgnoreCase)
+        internal static readonly HashSet<string> SystemSchemaNames = new(System.StringComparer.OrdinalIgnoreCase)
         {
             "SYS", "SYSTEM", "OUTLN", "XDB", "ORDSYS", "ORDDATA", "MDSYS", "CTXSYS", "DBSNMP", "APPQOSSYS",
             "GSMADMIN_INTERNAL", "AUDSYS", "DVSYS", "DVF", "LBACSYS", "REMOTE_SCHEDULER_AGENT", "SYSBACKUP",
