@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts a MariaDB server for the database tests on 127.0.0.1 with its data under /tmp, and a user
 # with a password that may create databases. Idempotent: does nothing when the server already
-# answers. The tests read the same DORRAREL_MYSQL_* variables, with the same defaults.
+# answers. Needs root (the server runs as the mysql user). The tests read the same
+# DORRAREL_MYSQL_* variables, with the same defaults.
 set -euo pipefail
 PORT=${DORRAREL_MYSQL_PORT:-13306}
 DB_USER=${DORRAREL_MYSQL_USER:-dorrarel}
