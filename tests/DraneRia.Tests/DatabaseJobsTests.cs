@@ -218,6 +218,13 @@ public class DatabaseJobsTests
     /// <summary>Runs the wizard's Test Connection on a shown panel and waits for its result.</summary>
     private static DatabaseConnectionTestResult TestThroughPanel(TestDatabase db, string jobType, (string Host, int Port, string User, string Password) server)
     {
+        DatabaseConnectionTestResult? tested = null;
+        UiThread.Run(() => tested = TestThroughPanelOnUiThread(db, jobType, server));
+        return tested!;
+    }
+
+    private static DatabaseConnectionTestResult TestThroughPanelOnUiThread(TestDatabase db, string jobType, (string Host, int Port, string User, string Password) server)
+    {
         using var form = new Form();
         var panel = new DatabaseConnectionPanel(new DatabaseConnectionTester(), jobType, new LocalizationService(new AppSettingsRepository(db.Factory), new TranslationRepository(db.Factory)))
         {

@@ -95,25 +95,28 @@ public class EncryptionTests
     [Fact]
     public void DecryptBackupDialogRefusesAWrongPasswordAndUnlocksWithTheRightOne()
     {
-        using var db = new TestDatabase();
-        var (job, encrypted) = EncryptedRun(db);
-        using var dialog = new DecryptBackupDialog(job, encrypted);
-        dialog.Show();
-        var controls = Descendants(dialog).ToList();
-        var passwordBox = controls.OfType<TextBox>().Single(box => box.UseSystemPasswordChar);
-        var unlock = controls.OfType<Button>().Single(button => button.Text == "Unlock");
+        UiThread.Run(() =>
+        {
+            using var db = new TestDatabase();
+            var (job, encrypted) = EncryptedRun(db);
+            using var dialog = new DecryptBackupDialog(job, encrypted);
+            dialog.Show();
+            var controls = Descendants(dialog).ToList();
+            var passwordBox = controls.OfType<TextBox>().Single(box => box.UseSystemPasswordChar);
+            var unlock = controls.OfType<Button>().Single(button => button.Text == "Unlock");
 
-        passwordBox.Text = "wrong password!";
-        unlock.PerformClick();
-        Assert.Contains(controls.OfType<Label>(), label => label.Text == "Incorrect password.");
+            passwordBox.Text = "wrong password!";
+            unlock.PerformClick();
+            Assert.Contains(controls.OfType<Label>(), label => label.Text == "Incorrect password.");
 
-        passwordBox.Text = Password;
-        unlock.PerformClick();
-        var deadline = DateTime.Now.AddSeconds(30);
-        while (dialog.DecryptedFilePath is null && DateTime.Now < deadline)
-            Application.DoEvents();
-        Assert.Equal(DialogResult.OK, dialog.DialogResult);
-        AssertRestored(dialog.DecryptedFilePath);
+            passwordBox.Text = Password;
+            unlock.PerformClick();
+            var deadline = DateTime.Now.AddSeconds(30);
+            while (dialog.DecryptedFilePath is null && DateTime.Now < deadline)
+                Application.DoEvents();
+            Assert.Equal(DialogResult.OK, dialog.DialogResult);
+            AssertRestored(dialog.DecryptedFilePath);
+        });
     }
 
     private static IEnumerable<Control> Descendants(Control parent) =>

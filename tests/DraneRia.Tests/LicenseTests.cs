@@ -53,25 +53,28 @@ public class LicenseTests
     [Fact]
     public void ActivationShowsTheTrialAndStoresNoRefusedKey()
     {
-        using var db = new TestDatabase();
-        var settings = new AppSettingsRepository(db.Factory);
-        using var view = new ActivationView(settings, StateService(db).Evaluate(), new FileLogger(Path.Combine(db.Directory, "logs")));
-        view.Show();
-        List<Control> controls = AllControls(view).ToList();
-        Assert.Contains(controls, c => c is Label && c.Text.Contains("14-day trial with 14 day(s) remaining"));
-        TextBox keyBox = controls.OfType<TextBox>().Single(t => t.Multiline && !t.ReadOnly);
-        Button activate = controls.OfType<Button>().Single(b => b.Text == "Activate");
+        UiThread.Run(() =>
+        {
+            using var db = new TestDatabase();
+            var settings = new AppSettingsRepository(db.Factory);
+            using var view = new ActivationView(settings, StateService(db).Evaluate(), new FileLogger(Path.Combine(db.Directory, "logs")));
+            view.Show();
+            List<Control> controls = AllControls(view).ToList();
+            Assert.Contains(controls, c => c is Label && c.Text.Contains("14-day trial with 14 day(s) remaining"));
+            TextBox keyBox = controls.OfType<TextBox>().Single(t => t.Multiline && !t.ReadOnly);
+            Button activate = controls.OfType<Button>().Single(b => b.Text == "Activate");
 
-        keyBox.Text = "not a licence key";
-        activate.PerformClick();
-        Assert.Contains(controls, c => c is Label && c.Visible && c.Text.StartsWith("This doesn't look like a valid License Key."));
+            keyBox.Text = "not a licence key";
+            activate.PerformClick();
+            Assert.Contains(controls, c => c is Label && c.Visible && c.Text.StartsWith("This doesn't look like a valid License Key."));
 
-        keyBox.Text = KeyWithRandomSignature();
-        activate.PerformClick();
-        Assert.Contains(controls, c => c is Label && c.Visible && c.Text.Contains("signature does not match"));
+            keyBox.Text = KeyWithRandomSignature();
+            activate.PerformClick();
+            Assert.Contains(controls, c => c is Label && c.Visible && c.Text.Contains("signature does not match"));
 
-        Assert.False(view.LicenseActivated);
-        Assert.Null(settings.Get("LicenseKey"));
+            Assert.False(view.LicenseActivated);
+            Assert.Null(settings.Get("LicenseKey"));
+        });
     }
 
     [Fact]
