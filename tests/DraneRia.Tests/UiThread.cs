@@ -21,6 +21,9 @@ public static class UiThread
         }) { IsBackground = true, Name = "UI tests" };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
+        // The thread must end with the test run, or Mono waits for its GUI thread at unload.
+        AppDomain.CurrentDomain.DomainUnload += (_, _) => Work.CompleteAdding();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Work.CompleteAdding();
     }
 
     public static void Run(Action body)
