@@ -95,10 +95,11 @@ public class EncryptionTests
     [Fact]
     public void DecryptBackupDialogRefusesAWrongPasswordAndUnlocksWithTheRightOne()
     {
+        // The run waits on its tasks, which must not be posted to the UI thread it would block.
+        using var db = new TestDatabase();
+        var (job, encrypted) = EncryptedRun(db);
         UiThread.Run(() =>
         {
-            using var db = new TestDatabase();
-            var (job, encrypted) = EncryptedRun(db);
             using var dialog = new DecryptBackupDialog(job, encrypted);
             dialog.Show();
             var controls = Descendants(dialog).ToList();

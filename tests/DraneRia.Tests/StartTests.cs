@@ -17,28 +17,33 @@ public class StartTests
         File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
         File.WriteAllText(Path.Combine(installDirectory, "install-config.ini"), "CompanyName=Acme Ltd\nComputerName=FRONT-DESK\n");
 
+        using var services = new AppServices(installDirectory, Path.Combine(installDirectory, "appdata.db"));
+        services.StartBackgroundServices(isStartupLaunch: false);
+        User admin = services.AuthService.Authenticate("admin", "")!;
+        MainShell? shell = null;
         UiThread.Run(() =>
         {
-            using var services = new AppServices(installDirectory, Path.Combine(installDirectory, "appdata.db"));
-            services.StartBackgroundServices(isStartupLaunch: false);
-            User admin = services.AuthService.Authenticate("admin", "")!;
-            using MainShell shell = services.CreateMainShell(new CurrentUserSession(admin, services.UserRightsRepository));
+            shell = services.CreateMainShell(new CurrentUserSession(admin, services.UserRightsRepository));
             shell.Show();
+        });
 
-            var job = new Job
-            {
-                JobTitle = "Start check", JobType = JobTypes.Folder, SourceFolder = source, StorageFormat = "CompressedZip",
-                DestinationFolder = Path.Combine(installDirectory, "backups"), StartDateTime = DateTime.Today, RetentionDeletionMode = "Permanent"
-            };
-            job.JobId = services.JobRepository.Add(job);
-            JobExecutionOutcome outcome = services.JobSchedulerService.ExecuteJobAsync(job, isManualRun: true).Result;
+        var job = new Job
+        {
+            JobTitle = "Start check", JobType = JobTypes.Folder, SourceFolder = source, StorageFormat = "CompressedZip",
+            DestinationFolder = Path.Combine(installDirectory, "backups"), StartDateTime = DateTime.Today, RetentionDeletionMode = "Permanent"
+        };
+        job.JobId = services.JobRepository.Add(job);
+        JobExecutionOutcome outcome = services.JobSchedulerService.ExecuteJobAsync(job, isManualRun: true).Result;
 
-            Assert.True(outcome.Success, outcome.Message);
-            Assert.Single(services.EventLogRepository.Search(job.JobId, "Successful", null, null, "Backup"));
-            Assert.Equal("Success", services.JobRepository.GetById(job.JobId)!.LastRunResult);
-            Assert.Equal("Acme Ltd", services.AppSettingsRepository.Get("LicenseTo"));
-            shell.PrepareForApplicationExit();
+        Assert.True(outcome.Success, outcome.Message);
+        Assert.Single(services.EventLogRepository.Search(job.JobId, "Successful", null, null, "Backup"));
+        Assert.Equal("Success", services.JobRepository.GetById(job.JobId)!.LastRunResult);
+        Assert.Equal("Acme Ltd", services.AppSettingsRepository.Get("LicenseTo"));
+        UiThread.Run(() =>
+        {
+            shell!.PrepareForApplicationExit();
             shell.Close();
+            shell.Dispose();
         });
     }
 }
