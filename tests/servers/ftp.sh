@@ -17,6 +17,10 @@ chown "$USER_NAME" "$DIR/home"
 usermod -d "$DIR/home" "$USER_NAME" >/dev/null
 
 if [ ! -f "$DIR/cert.pem" ]; then
+  # A certificate this script trusted before, for a data folder since removed, would shadow the new one.
+  for old in "$HOME"/.config/.mono/certs/Trust/*.cer; do
+    [ -f "$old" ] && openssl x509 -inform DER -in "$old" -noout -subject 2>/dev/null | grep -q "CN *= *127.0.0.1" && rm -f "$old"
+  done
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 \
     -addext subjectAltName=IP:127.0.0.1 -keyout "$DIR/key.pem" -out "$DIR/cert.pem" 2>/dev/null
 fi
