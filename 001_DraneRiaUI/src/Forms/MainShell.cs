@@ -713,9 +713,11 @@ namespace DraneRia.UI.Forms
                 return;
             }
 
-            // The updater waits for this process to exit before replacing files.
+            // The updater waits for this process to exit before replacing files. The update dialog
+            // closes first: Mono does not close a form while the modal dialog it owns runs.
             _isExitingApplication = true;
-            Close();
+            foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(form => form != this).ToList()) dialog.Close();
+            BeginInvoke(new Action(Close));
         }
 
         private void EnsurePendingApplyRetryTimerRunning()
