@@ -220,4 +220,32 @@ public sealed class SchedulerTests : IDisposable
         Assert.False(File.Exists(legacy));
         Assert.True(File.Exists(owned));
     }
+
+    [Fact]
+    public void TheWizardsValidationRefusesAnEmptyTitleAndADuplicateOne()
+    {
+        Job taken = AddFolderJob();
+        var fresh = new Job { JobType = JobTypes.Folder, SourceFolder = _source, DestinationFolder = _destination, StorageFormat = "SameStructure", StartDateTime = DateTime.Today, RunTimesCsv = "17:00" };
+
+        Assert.Contains("Job Title is required.", JobValidator.Validate(fresh, _jobs));
+        fresh.JobTitle = taken.JobTitle;
+        Assert.Contains($"A job named '{taken.JobTitle}' already exists — job titles must be unique.", JobValidator.Validate(fresh, _jobs));
+        fresh.JobTitle = "Unique";
+        Directory.CreateDirectory(_destination);
+        Assert.Empty(JobValidator.Validate(fresh, _jobs));
+    }
+
+    [Fact]
+    public async Task AFullSystemImageJobRunsOnlyManuallyAndEndsInTheErrorWbadminsAbsenceGives()
+    {
+        Job job = AddFolderJob(j => { j.JobType = JobTypes.FullSystemImage; j.SystemImageMode = "FullImage"; });
+        JobSchedulerService scheduler = NewScheduler();
+
+        Assert.False((await scheduler.ExecuteJobAsync(job, isManualRun: false)).Success);
+        JobExecutionOutcome manual = await scheduler.ExecuteJobAsync(job, isManualRun: true);
+
+        Assert.False(manual.Success);
+        Assert.Equal("Failed", _jobs.GetById(job.JobId)!.LastRunResult);
+        Assert.Single(_eventLog.Search(job.JobId, "Error", null, null, "Backup"));
+    }
 }
