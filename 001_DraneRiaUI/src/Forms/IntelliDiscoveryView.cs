@@ -1427,13 +1427,15 @@ namespace DraneRia.UI.Forms
                 // fall out of line. This only works because the Actions column has a fixed width
                 // of ActionsColWidth.
                 Rectangle[] rects = ActionButtonRects(new Rectangle(0, 0, ActionsColWidth, _grid.Rows[e.RowIndex].Height), showCreateJob);
+                // The action is posted so the grid finishes its own click first: the action reloads
+                // the rows, and Mono's DataGridView reads the clicked cell after this handler returns.
                 if (showCreateJob && rects[0].Contains(e.Location))
                 {
-                    OnCreateJobClicked(row);
+                    BeginInvoke(new Action(() => OnCreateJobClicked(row)));
                 }
                 else if (rects[1].Contains(e.Location))
                 {
-                    OnDismissClicked(row);
+                    BeginInvoke(new Action(() => OnDismissClicked(row)));
                 }
             }
         }

@@ -472,7 +472,9 @@ namespace DraneRia.Core.Services
                     // Files and subdirectories are listed together, so if either listing fails the
                     // whole folder is skipped, including its files.
                     files = Directory.EnumerateFiles(folder).ToList();
-                    subDirectories = Directory.EnumerateDirectories(folder).ToList();
+                    // Symbolic links and junctions are not followed: one that points back up the
+                    // tree (e.g. /usr/bin/X11 -> .) would make the walk endless.
+                    subDirectories = Directory.EnumerateDirectories(folder).Where(delegate(string d) { return (File.GetAttributes(d) & FileAttributes.ReparsePoint) == 0; }).ToList();
                 }
                 catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
                 {
