@@ -696,7 +696,9 @@ namespace DraneRia.UI.Forms
             grid.Columns.Add(Fixed("Actions", "Actions", ActionsColWidth));
 
             grid.CellPainting += OnCellPainting;
-            grid.CellMouseClick += OnCellMouseClick;
+            // Mono's DataGridView reads the clicked row again after this event, so the action, which
+            // reloads the rows, runs once the click has finished.
+            grid.CellMouseClick += (s, e) => BeginInvoke(new Action(() => OnCellMouseClick(s, e)));
             grid.CellDoubleClick += (_, e) =>
             {
                 // Double-click on a header or filler area has a negative or out-of-range row index
