@@ -461,7 +461,9 @@ namespace DraneRia.UI.Forms
             grid.Columns["No"].DefaultCellStyle.ForeColor = AppColors.Ink35;
 
             grid.CellPainting += OnCellPainting;
-            grid.CellMouseClick += OnCellMouseClick;
+            // Mono's DataGridView reads the clicked row again after this event, so the action, which
+            // reloads the rows, runs once the click has finished.
+            grid.CellMouseClick += (s, e) => BeginInvoke(new Action(() => OnCellMouseClick(s, e)));
             GridTheme.Apply(grid);
             return grid;
         }
