@@ -46,4 +46,19 @@ public class StartTests
             shell.Dispose();
         });
     }
+
+    [Fact]
+    public void AnExpiredTrialStopsTheRunsOfTheStartsScheduler()
+    {
+        string installDirectory = Path.Combine(Path.GetTempPath(), "dorrarel-start-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(installDirectory);
+        using var services = new AppServices(installDirectory, Path.Combine(installDirectory, "appdata.db"));
+        services.AppSettingsRepository.Set("TrialStartedUtc", DateTime.UtcNow.AddDays(-15).ToString("o"));
+        Job sample = services.JobRepository.GetAll().Single();
+
+        Assert.False(services.IsExecutionAllowed());
+        JobExecutionOutcome outcome = services.JobSchedulerService.ExecuteJobAsync(sample, isManualRun: true).Result;
+        Assert.False(outcome.Success);
+        Assert.Null(services.JobRepository.GetById(sample.JobId)!.LastRun);
+    }
 }
