@@ -684,12 +684,7 @@ namespace DraneRia.UI.Forms
                 ShowInfo("You don't have permission to add users.");
                 return;
             }
-            using var dialog = new UserAddEditDialog(_userRepository, null!, _localizationService);
-            if (dialog.ShowDialog(this) == DialogResult.OK)
-            {
-                LoadUsers();
-                UsersChanged?.Invoke(this, EventArgs.Empty);
-            }
+            ShowUserDialog(null);
         }
 
         private void OpenEditDialogFor(int userId)
@@ -705,7 +700,13 @@ namespace DraneRia.UI.Forms
             {
                 return;
             }
-            using var dialog = new UserAddEditDialog(_userRepository, user, _localizationService);
+            ShowUserDialog(user);
+        }
+
+        /// <summary>Adds a user (null) or edits the one given; the list reloads after a save.</summary>
+        private void ShowUserDialog(User? user)
+        {
+            using var dialog = new UserAddEditDialog(_userRepository, user!, _localizationService);
             if (dialog.ShowDialog(this) == DialogResult.OK)
             {
                 LoadUsers();
