@@ -169,6 +169,23 @@ public sealed class SchedulerTests : IDisposable
     }
 
     [Fact]
+    public void AnActiveJobWithoutANextRunGetsOneAndRunsWhenItComes()
+    {
+        DateTime start = DateTime.Now.AddSeconds(2);
+        Job job = AddFolderJob(j => { j.TriggerType = TriggerTypes.IntervalMinutes; j.IntervalValue = 60; j.StartDateTime = start; });
+        JobSchedulerService scheduler = NewScheduler(tick: TimeSpan.FromMilliseconds(200));
+
+        scheduler.Start();
+        WaitUntil(() => _jobs.GetById(job.JobId)!.NextRunOn != null);
+        Assert.Null(_jobs.GetById(job.JobId)!.LastRun);
+        WaitUntil(() => _jobs.GetById(job.JobId)!.LastRun != null && scheduler.JobProgress.IsEmpty);
+        scheduler.Stop();
+
+        Assert.True(_jobs.GetById(job.JobId)!.LastRun >= start.AddSeconds(-1));
+        Assert.True(File.Exists(Path.Combine(_destination, "a.txt")));
+    }
+
+    [Fact]
     public void AFileChangeStartsARunAfterTheQuietPeriod()
     {
         Job job = AddFolderJob(j => j.TriggerType = TriggerTypes.OnFileChange);

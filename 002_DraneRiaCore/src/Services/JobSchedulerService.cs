@@ -138,6 +138,14 @@ public sealed class JobSchedulerService
             DateTime now = DateTime.Now;
             foreach (Job job in _jobRepository.GetAll())
             {
+                // An Active job without a next run (enabled or duplicated in the Jobs list) gets
+                // one, as the wizard's save gives it; a Full System Image job keeps none.
+                if (job.Status == "Active" && job.NextRunOn == null && job.JobType != JobTypes.FullSystemImage
+                    && JobScheduleCalculator.ComputeNextRunOn(job) is DateTime next)
+                {
+                    job.NextRunOn = next;
+                    _jobRepository.Update(job);
+                }
                 if (job.Status == "Active" && job.NextRunOn is DateTime due && due <= now && !JobProgress.ContainsKey(job.JobId))
                     _ = ExecuteJobAsync(job, isManualRun: false);
             }
