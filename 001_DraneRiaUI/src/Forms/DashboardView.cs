@@ -228,7 +228,7 @@ namespace DraneRia.UI.Forms
                 _currentPage = 1;
                 ReloadJobListPage();
             };
-            _searchBox = new TextBox { Font = AppFonts.Regular(9.5f), Width = 220, Anchor = AnchorStyles.Right };
+            _searchBox = new TextBox { Font = AppFonts.Regular(9.5f), Width = 220, Anchor = AnchorStyles.Top | AnchorStyles.Right };
             _searchBox.SetPlaceholderText("Search jobs");
             _searchBox.TextChanged += (_, _) =>
             {
