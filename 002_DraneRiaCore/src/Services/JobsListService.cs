@@ -80,7 +80,7 @@ public sealed class JobsListService : IJobsListService
 
     private static string ResolveDestination(Job job) =>
         job.DestinationLocationType == "FTP"
-            ? $"{job.FtpProtocol}://{job.FtpHost}{job.FtpRemotePath}"
+            ? $"{job.FtpProtocol}://{job.FtpHost}{(string.IsNullOrWhiteSpace(job.FtpRemotePath) ? string.Empty : "/" + job.FtpRemotePath.Trim('/'))}"
             : job.DestinationFolder;
 
     private static JobsListRow ToRow(Job job) => new JobsListRow
