@@ -27,11 +27,12 @@ public sealed class BrandIconTile : Control
     private static Image LoadMark()
     {
         var assembly = Assembly.GetExecutingAssembly();
-        // The stream is disposed on return although the image came from it; GDI+ may read image
-        // data from its source stream later.
+        // The stream is disposed on return, so the decoded image is copied into a bitmap that
+        // does not depend on its source stream.
         using var stream = assembly.GetManifestResourceStream(ResourceName)
             ?? throw new InvalidOperationException($"Embedded brand mark '{ResourceName}' was not found in {assembly.FullName}.");
-        return Image.FromStream(stream);
+        using var source = Image.FromStream(stream);
+        return new Bitmap(source);
     }
 
     protected override void OnPaint(PaintEventArgs e)
