@@ -98,6 +98,9 @@ namespace DraneRia.UI.Forms
 
         private bool _isPopulatingFields;
 
+        // Set once Save has copied the fields onto _job, so later writes don't store unvalidated values.
+        private bool _jobHoldsUnsavedEdits;
+
         private Label _jobTypeIndicatorLabel;
         private TextBox _jobTitleBox;
         private TextBox _jobDetailsBox;
@@ -731,9 +734,13 @@ namespace DraneRia.UI.Forms
             {
                 RecoveryKeyFileService.Export(_job, dialog.FileName);
                 // The export date is written to the repository immediately, separately from the
-                // main Save. Cancelling the dialog afterwards doesn't undo it.
+                // main Save, unless a Save that did not complete left edited fields on _job; then
+                // it is stored with the next Save. Cancelling the dialog doesn't undo a write made here.
                 _job.RecoveryKeyLastExportedDate = DateTime.Now;
-                _jobRepository.Update(_job);
+                if (!_jobHoldsUnsavedEdits)
+                {
+                    _jobRepository.Update(_job);
+                }
                 UpdateRecoveryKeyStatusLabel(_job);
                 MessageBox.Show(this, "Recovery key exported successfully.", "Export Recovery Key", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
@@ -2660,6 +2667,7 @@ namespace DraneRia.UI.Forms
             // Fields are applied to _job before validation, so a failed validation still leaves
             // _job holding the edited values. The repository is written only after the validation
             // passes.
+            _jobHoldsUnsavedEdits = true;
             ApplyFieldsToJob(jobType);
             // Runs after ApplyFieldsToJob, so the validator sees the final encryption state
             // together with every other field.
