@@ -1598,7 +1598,11 @@ namespace DraneRia.UI.Forms
                 {
                     // The same rule that greys out the play glyph is checked again here: inactive
                     // or running jobs ignore the click.
-                    if (!row.IsInactive && !_jobSchedulerService.JobProgress.ContainsKey(row.JobId))
+                    if (!CanExecute)
+                    {
+                        ShowInfo("You don't have permission to execute jobs.");
+                    }
+                    else if (!row.IsInactive && !_jobSchedulerService.JobProgress.ContainsKey(row.JobId))
                     {
                         // The task is discarded on purpose because the grid event is synchronous.
                         // RunJobsAsync handles its own UI state and messages.
