@@ -99,6 +99,22 @@ public sealed class DataGuardianTests : IDisposable
     }
 
     [Fact]
+    public void AUserWhoMayOnlyViewSettingsSeesTheDataGuardianSettingsReadOnly()
+    {
+        var viewer = new User { Username = "viewer", FullName = "Viewer", IsActive = true };
+        (viewer.PasswordHash, viewer.PasswordSalt) = PasswordHasher.HashPassword("password1");
+        _services.UserRepository.Add(viewer);
+        _services.UserRightsRepository.SaveForUser(viewer.UserId, new[] { new UserRight { ScreenName = "Settings", OptionName = "View", IsGranted = true } });
+
+        UiThread.Run(() =>
+        {
+            using MainShell shell = _services.CreateMainShell(new CurrentUserSession(_services.AuthService.Authenticate("viewer", "password1")!, _services.UserRightsRepository));
+            Assert.False(Find<CheckBox>(shell, c => c.Text == "Enable Data Guardian").Enabled);
+            shell.PrepareForApplicationExit();
+        });
+    }
+
+    [Fact]
     public void TheStartPlacesHoneypotsAndRenamingOneRaisesACriticalAlertAndTheBadgeCount()
     {
         Job job = AddFolderJob();

@@ -1187,7 +1187,7 @@ namespace DraneRia.UI.Forms
             return numeric;
         }
 
-        private bool CanEditSettings => _currentUserSession?.HasRight("Settings", "View") ?? true;
+        private bool CanEditSettings => _currentUserSession?.HasRight("Settings", "Edit") ?? true;
 
         private void SaveDataGuardian(Action save)
         {
