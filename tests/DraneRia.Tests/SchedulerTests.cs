@@ -98,6 +98,18 @@ public sealed class SchedulerTests : IDisposable
     }
 
     [Fact]
+    public async Task AZipOfAnEmptySourceFails()
+    {
+        Job job = AddFolderJob(j => { j.StorageFormat = "CompressedZip"; j.SourceFolder = Path.Combine(_source, "empty"); });
+        Directory.CreateDirectory(job.SourceFolder!);
+
+        JobExecutionOutcome outcome = await NewScheduler().ExecuteJobAsync(job, true);
+
+        Assert.False(outcome.Success);
+        Assert.Contains("was not created or is empty", outcome.Message);
+    }
+
+    [Fact]
     public async Task SameStructureCopyKeepsTheTree()
     {
         Job job = AddFolderJob();

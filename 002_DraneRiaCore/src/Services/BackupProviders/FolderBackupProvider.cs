@@ -240,10 +240,10 @@ namespace DraneRia.Core.Services.BackupProviders
 
             var (zipPath, skippedFiles) = await WriteZipArchiveAsync(job, job.DestinationFolder, zipProgress);
 
-            // This check catches a zip that was never written or holds no bytes, for example when
+            // This check catches a zip that was never written or holds no entries, for example when
             // the source is empty or every file was skipped. Either case fails before any
             // encryption is attempted.
-            if (!File.Exists(zipPath) || new FileInfo(zipPath).Length == 0)
+            if (!File.Exists(zipPath) || new FileInfo(zipPath).Length == 0 || ZipHasNoEntries(zipPath))
             {
                 stopwatch.Stop();
                 return BackupResult.Fail($"Zip file '{zipPath}' was not created or is empty.", stopwatch.Elapsed);
@@ -274,6 +274,12 @@ namespace DraneRia.Core.Services.BackupProviders
                 stopwatch.Elapsed,
                 skippedFiles,
                 [outputPath]);
+        }
+
+        private static bool ZipHasNoEntries(string zipPath)
+        {
+            using var archive = ZipFile.OpenRead(zipPath);
+            return archive.Entries.Count == 0;
         }
 
         private static async Task<(string ZipPath, List<string> SkippedFiles)> WriteZipArchiveAsync(
@@ -397,7 +403,7 @@ namespace DraneRia.Core.Services.BackupProviders
 
                     var (zipPath, skippedFiles) = await WriteZipArchiveAsync(job, stagingDirectory, zipProgress);
 
-                    if (!File.Exists(zipPath) || new FileInfo(zipPath).Length == 0)
+                    if (!File.Exists(zipPath) || new FileInfo(zipPath).Length == 0 || ZipHasNoEntries(zipPath))
                     {
                         return BackupResult.Fail($"Zip file '{zipPath}' was not created or is empty.", stopwatch.Elapsed);
                     }
