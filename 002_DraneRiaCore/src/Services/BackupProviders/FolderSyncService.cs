@@ -399,19 +399,24 @@ namespace DraneRia.Core.Services.BackupProviders
         private static (List<string> SourceRelativePaths, List<string> DestinationRelativePaths) ScanFiles(string sourceDir, string destinationDir)
         {
             List<string> sourceRelativePaths = new List<string>();
-            EnumerateRelativePaths(sourceDir, sourceDir, sourceRelativePaths, excludeTempFiles: false);
+            List<string> unreadableSourceFolders = new List<string>();
+            EnumerateRelativePaths(sourceDir, sourceDir, sourceRelativePaths, excludeTempFiles: false, unreadableSourceFolders);
 
             List<string> destinationRelativePaths = new List<string>();
 
             if (Directory.Exists(destinationDir))
             {
-                EnumerateRelativePaths(destinationDir, destinationDir, destinationRelativePaths, excludeTempFiles: true);
+                EnumerateRelativePaths(destinationDir, destinationDir, destinationRelativePaths, excludeTempFiles: true, new List<string>());
+                // Destination files under a source folder that could not be read are left out too,
+                // so they are neither compared nor taken for orphans.
+                destinationRelativePaths.RemoveAll(relativePath => unreadableSourceFolders.Any(folder =>
+                    folder.Length == 0 || relativePath.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)));
             }
 
             return (sourceRelativePaths, destinationRelativePaths);
         }
 
-        private static void EnumerateRelativePaths(string rootDir, string currentDir, List<string> results, bool excludeTempFiles)
+        private static void EnumerateRelativePaths(string rootDir, string currentDir, List<string> results, bool excludeTempFiles, List<string> unreadableFolders)
         {
             IEnumerable<string> files;
 
@@ -421,8 +426,9 @@ namespace DraneRia.Core.Services.BackupProviders
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
-                // An unreadable folder is silently left out. For the destination, its files then
+                // An unreadable folder is left out and noted. For the destination, its files then
                 // never appear as orphans, and for the source they are never copied.
+                unreadableFolders.Add(GetRelativePath(rootDir, currentDir));
                 return;
             }
 
@@ -446,12 +452,13 @@ namespace DraneRia.Core.Services.BackupProviders
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
+                unreadableFolders.Add(GetRelativePath(rootDir, currentDir));
                 return;
             }
 
             foreach (string subDirectory in subDirectories)
             {
-                EnumerateRelativePaths(rootDir, subDirectory, results, excludeTempFiles);
+                EnumerateRelativePaths(rootDir, subDirectory, results, excludeTempFiles, unreadableFolders);
             }
         }
 
