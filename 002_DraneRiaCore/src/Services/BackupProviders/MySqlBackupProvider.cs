@@ -132,11 +132,12 @@ namespace DraneRia.Core.Services.BackupProviders
             // "All", empty or whitespace falls back to enumerating user databases.
             if (!string.IsNullOrWhiteSpace(job.DatabaseNamesCsv) && !job.DatabaseNamesCsv.Equals("All", StringComparison.OrdinalIgnoreCase))
             {
-                // Example: "a, ,b," splits to "a", " " and "b", and trimming keeps an empty name
-                // "" in the list.
+                // Example: "a, ,b," splits to "a", " " and "b", and a name left empty after
+                // trimming is dropped from the list.
                 return job.DatabaseNamesCsv
                     .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                     .Select(name => name.Trim())
+                    .Where(name => name.Length > 0)
                     .ToList();
             }
 
