@@ -71,10 +71,23 @@ public sealed class OracleBackupProvider : IBackupProvider
             var logFileName = runId + ".log";
 
             var willZip = job.StorageFormat == "CompressedZip";
-            var (exitCode, stdOut, stdErr) = await RunExpdpProcessAsync(
-                BuildExpdpArguments(job, plainTextPassword, schemaNames, dumpFileNamePattern, logFileName),
-                progress,
-                willZip);
+            // The arguments, including any password, go into a parameter file so they do not
+            // appear on the process command line; the file is removed once expdp has exited.
+            var parFilePath = Path.GetTempFileName();
+            int exitCode;
+            string stdOut, stdErr;
+            try
+            {
+                File.WriteAllText(parFilePath, BuildExpdpArguments(job, plainTextPassword, schemaNames, dumpFileNamePattern, logFileName));
+                (exitCode, stdOut, stdErr) = await RunExpdpProcessAsync(
+                    $"PARFILE=\"{parFilePath}\"",
+                    progress,
+                    willZip);
+            }
+            finally
+            {
+                File.Delete(parFilePath);
+            }
 
             // A nonzero exit uses stderr for the message, or stdout when stderr is blank, because
             // expdp can report its errors on either stream.
@@ -230,12 +243,12 @@ public sealed class OracleBackupProvider : IBackupProvider
 
     private static string BuildExpdpArguments(Job job, string? plainTextPassword, List<string> schemaNames, string dumpFileNamePattern, string logFileName)
     {
-        // "/" asks for OS-authenticated login; otherwise the password goes in plain text on the
-        // expdp command line.
+        // "/" asks for OS-authenticated login; otherwise the password goes into the parameter
+        // file that RunAsync writes for expdp.
         var userCredential = job.UseWindowsAuth
             ? "/"
             : job.DbUsername + "/" + plainTextPassword;
-        var connectPart = $"{userCredential}@{job.ServerName}";
+        var connectPart = $"USERID={userCredential}@{job.ServerName}";
 
         // An empty list means FULL=Y; otherwise the names are passed to SCHEMAS= exactly as
         // trimmed.
