@@ -50,8 +50,11 @@ public sealed class SqlServerBackupProvider : IBackupProvider
             var currentDatabaseIndex = 0;
 
             connection.FireInfoMessageEventOnUserErrors = true;
+            var backupErrors = new List<string>();
             SqlInfoMessageEventHandler infoMessageHandler = (_, e) =>
             {
+                backupErrors.AddRange(e.Errors.Cast<SqlError>().Where(error => error.Class > 10).Select(error => error.Message));
+
                 if (progress is null)
                 {
                     return;
@@ -84,6 +87,13 @@ public sealed class SqlServerBackupProvider : IBackupProvider
                         command.CommandTimeout = 0; // no timeout - large backups can take a long time
                         command.Parameters.AddWithValue("@BakPath", bakPath);
                         await command.ExecuteNonQueryAsync();
+                    }
+
+                    if (backupErrors.Count > 0)
+                    {
+                        return BackupResult.Fail(
+                            "Backup failed for database '" + databaseName + "': " + string.Join(" ", backupErrors),
+                            stopwatch.Elapsed);
                     }
 
                     if (!File.Exists(bakPath) || new FileInfo(bakPath).Length == 0)
