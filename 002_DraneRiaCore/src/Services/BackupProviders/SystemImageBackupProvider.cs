@@ -32,8 +32,8 @@ public sealed class SystemImageBackupProvider : IBackupProvider
                 return BackupResult.Fail("Destination folder is not configured.", stopwatch.Elapsed);
             }
 
-            // The network password reaches wbadmin through a process environment variable that the
-            // generated script references, never as a literal on its command line.
+            // The network password reaches wbadmin through an environment variable that the
+            // generated script sets and references, never as a literal in its arguments string.
             var networkPassword = job.DestinationLocationType == "NetworkFolder" && !job.DestinationNetworkUseCurrentCredentials
                 ? DecryptNetworkPassword(job.DestinationNetworkPasswordEncrypted)
                 : null;
@@ -52,6 +52,13 @@ public sealed class SystemImageBackupProvider : IBackupProvider
             tempOutputFile = Path.Combine(Path.GetTempPath(), $"teltalix_wbadmin_output_{Guid.NewGuid():N}.txt");
             var wbadminArguments = BuildWbadminArguments(job, networkPassword is not null);
             tempScriptFile = WriteElevationScript(wbadminArguments, tempOutputFile);
+            if (networkPassword is not null)
+            {
+                File.WriteAllText(tempScriptFile,
+                    "@echo off" + Environment.NewLine +
+                    "set \"" + PasswordEnvVarName + "=" + networkPassword.Replace("%", "%%") + "\"" + Environment.NewLine +
+                    File.ReadAllText(tempScriptFile));
+            }
 
             progress?.Report(-1);
 
@@ -246,6 +253,13 @@ public sealed class SystemImageBackupProvider : IBackupProvider
         {
             if (!Directory.Exists(expectedDir))
             {
+                _ = Directory.GetFileSystemEntries(destinationFolder);
+                var imageRoot = Path.Combine(destinationFolder, "WindowsImageBackup");
+                if (Directory.Exists(imageRoot))
+                {
+                    _ = Directory.GetFileSystemEntries(imageRoot);
+                }
+
                 return (false, true, 0);
             }
 
