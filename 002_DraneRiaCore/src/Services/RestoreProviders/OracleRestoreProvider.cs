@@ -296,13 +296,13 @@ public sealed class OracleRestoreProvider
         {
             // The schema gets the USERS tablespace with unlimited quota there, so imported tables
             // can allocate space.
-            createUserCommand.CommandText = $"CREATE USER \"{schemaName}\" IDENTIFIED BY \"{plainTextPassword}\" DEFAULT TABLESPACE USERS TEMPORARY TABLESPACE TEMP QUOTA UNLIMITED ON USERS";
+            createUserCommand.CommandText = $"CREATE USER \"{schemaName.ToUpperInvariant()}\" IDENTIFIED BY \"{plainTextPassword}\" DEFAULT TABLESPACE USERS TEMPORARY TABLESPACE TEMP QUOTA UNLIMITED ON USERS";
             await createUserCommand.ExecuteNonQueryAsync();
         }
 
         using (var grantCommand = connection.CreateCommand())
         {
-            grantCommand.CommandText = $"GRANT CONNECT, RESOURCE TO \"{schemaName}\"";
+            grantCommand.CommandText = $"GRANT CONNECT, RESOURCE TO \"{schemaName.ToUpperInvariant()}\"";
             await grantCommand.ExecuteNonQueryAsync();
         }
     }
