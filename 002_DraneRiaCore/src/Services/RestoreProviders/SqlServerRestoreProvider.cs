@@ -276,12 +276,16 @@ public sealed class SqlServerRestoreProvider
         // Raise info messages as they arrive so the STATS progress lines reach the handler
         // while the restore is running.
         connection.FireInfoMessageEventOnUserErrors = true;
+        var errorMessages = new List<string>();
 
         void handler(object sender, SqlInfoMessageEventArgs e)
         {
-            if (progress is null) return;
             foreach (SqlError error in e.Errors)
             {
+                // Errors of severity 11 to 16 arrive here as info messages because of the setting above.
+                if (error.Class > 10)
+                    errorMessages.Add(error.Message);
+                if (progress is null) continue;
                 var match = PercentProcessedRegex.Match(error.Message);
                 // Values are clamped to 0 to 100 before being passed on to the phase scaling.
                 if (match.Success && int.TryParse(match.Groups[1].Value, out int pct))
@@ -299,10 +303,13 @@ public sealed class SqlServerRestoreProvider
             command.CommandTimeout = 0;
             command.Parameters.AddWithValue("@BakPath", bakPath);
             await command.ExecuteNonQueryAsync();
+            if (errorMessages.Count > 0)
+                throw new InvalidOperationException(string.Join(" ", errorMessages));
         }
         finally
         {
             connection.InfoMessage -= handler;
+            connection.FireInfoMessageEventOnUserErrors = false;
         }
     }
 
