@@ -161,14 +161,20 @@ public static class WindowsSystemImagePreflightService
             {
                 // The handlers run on different threads, so stdout and stderr lines may interleave
                 // in any order.
-                output.AppendLine(e.Data);
+                lock (output)
+                {
+                    output.AppendLine(e.Data);
+                }
             }
         };
         process.ErrorDataReceived += (_, e) =>
         {
             if (e.Data is not null)
             {
-                output.AppendLine(e.Data);
+                lock (output)
+                {
+                    output.AppendLine(e.Data);
+                }
             }
         };
 
@@ -190,7 +196,12 @@ public static class WindowsSystemImagePreflightService
 
         // Exited can fire before the last redirected line is handled, so trailing output may be
         // missing from this text.
-        return (true, process.ExitCode, output.ToString());
+        string text;
+        lock (output)
+        {
+            text = output.ToString();
+        }
+        return (true, process.ExitCode, text);
     }
 
     private static Task WaitForExitAsync(Process process)
