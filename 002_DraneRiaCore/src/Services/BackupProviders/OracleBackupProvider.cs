@@ -234,6 +234,7 @@ public sealed class OracleBackupProvider : IBackupProvider
             return job.DatabaseNamesCsv
                 .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(name => name.Trim())
+                .Where(name => name.Length > 0)
                 .ToList();
         }
         // An empty/blank list, or "All", falls back to a full database dump rather than

@@ -136,6 +136,7 @@ public sealed class PostgreSqlBackupProvider : IBackupProvider
             return job.DatabaseNamesCsv
                 .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(name => name.Trim())
+                .Where(name => name.Length > 0)
                 .ToList();
         }
 

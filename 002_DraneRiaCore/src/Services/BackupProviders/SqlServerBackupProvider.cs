@@ -159,6 +159,7 @@ public sealed class SqlServerBackupProvider : IBackupProvider
             return job.DatabaseNamesCsv
                 .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(name => name.Trim())
+                .Where(name => name.Length > 0)
                 .ToList();
         }
 
