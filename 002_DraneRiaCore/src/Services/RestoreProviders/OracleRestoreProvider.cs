@@ -161,7 +161,7 @@ public sealed class OracleRestoreProvider
             // For a zip, impdp's 0-100 is rescaled into 40-100; for a plain dump it passes through
             // unchanged.
             IProgress<int>? impdpProgress = progress is null ? null : new Progress<int>(p => progress.Report(willExtract ? PhaseWeightedProgress.ScalePhase2(p, ExtractPhaseWeightPercent) : p));
-            var (exitCode, stdOut, stdErr) = await RunImpdpProcessAsync(processArgs, impdpProgress);
+            var (exitCode, stdOut, stdErr) = await RunImpdpWithParameterFileAsync(processArgs, impdpProgress);
 
             // A non-zero impdp exit is not always fatal; the parser decides whether the output
             // means a warning or a failure.
@@ -244,7 +244,7 @@ public sealed class OracleRestoreProvider
             var credentialSegment = BuildCredentialSegment(probeJob, request.PlainTextPassword);
             // SQLFILE makes impdp write the DDL instead of importing it; FULL=Y includes every
             // schema in that DDL.
-            var (exitCode, stdOut, stdErr) = await RunImpdpProcessAsync($"{credentialSegment} DIRECTORY={DirectoryObjectName} DUMPFILE=\"{Path.GetFileName(dumpPath)}\" SQLFILE={sqlFileName} FULL=Y", null);
+            var (exitCode, stdOut, stdErr) = await RunImpdpWithParameterFileAsync($"{credentialSegment} DIRECTORY={DirectoryObjectName} DUMPFILE=\"{Path.GetFileName(dumpPath)}\" SQLFILE={sqlFileName} FULL=Y", null);
 
             // The exit code is deliberately not checked. A produced SQL file is parsed even when
             // impdp reports errors, and a missing one is the failure signal.
@@ -325,10 +325,10 @@ public sealed class OracleRestoreProvider
     {
         if (probeJob.UseWindowsAuth)
         {
-            return $"/@{probeJob.ServerName}";
+            return $"USERID=/@{probeJob.ServerName}";
         }
 
-        return $"{probeJob.DbUsername}/{plainTextPassword}@{probeJob.ServerName}";
+        return $"USERID={probeJob.DbUsername}/{plainTextPassword}@{probeJob.ServerName}";
     }
 
     /// <summary>
@@ -343,6 +343,24 @@ public sealed class OracleRestoreProvider
         // schema. STATUS=10 makes impdp print status every 10 seconds, which feeds
         // PercentDoneRegex.
         return $"{credentialSegment} DIRECTORY={DirectoryObjectName} DUMPFILE=\"{dumpFileName}\" REMAP_SCHEMA={request.SourceSchemaInDump}:{request.TargetSchemaName} TABLE_EXISTS_ACTION=REPLACE STATUS=10";
+    }
+
+    /// <summary>
+    /// Runs impdp with the arguments, including any password, in a parameter file so they do not
+    /// appear on the process command line; the file is removed once impdp has exited.
+    /// </summary>
+    private static async Task<(int ExitCode, string StdOut, string StdErr)> RunImpdpWithParameterFileAsync(string arguments, IProgress<int>? progress)
+    {
+        var parFilePath = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllText(parFilePath, arguments);
+            return await RunImpdpProcessAsync($"PARFILE=\"{parFilePath}\"", progress);
+        }
+        finally
+        {
+            File.Delete(parFilePath);
+        }
     }
 
     /// <summary>
