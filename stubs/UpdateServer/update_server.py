@@ -29,7 +29,7 @@ REPO = os.path.dirname(os.path.dirname(os.path.dirname(os.path.abspath(__file__)
 def build_dorrarel(version, out_dir):
     """Builds Dorrarel.exe (with its core and JalmeVex.exe) stamped with the given version."""
     if not os.path.exists(os.path.join(out_dir, "Dorrarel.exe")):
-        subprocess.run(["dotnet", "build", os.path.join(REPO, "001_DraneRiaUI", "DraneRia.UI.csproj"),
+        subprocess.run(["dotnet", "build", os.path.join(REPO, "DraneRia.UI", "DraneRia.UI.csproj"),
                         "-nologo", "-v", "q", "-clp:ErrorsOnly", "-c", "Release", "-o", out_dir, f"-p:Version={version}",
                         f"-p:AssemblyVersion={version}", f"-p:FileVersion={version}"],
                        check=True, stdout=sys.stderr)
