@@ -10,7 +10,7 @@ namespace DraneRia.Core.Services;
 /// locations apart when they share one OS volume but not one underlying disk —
 /// a RAID 5 set exposed as drive D:, with the backup and restore locations each
 /// on their own partition/HDD of that same set, being the case that motivates
-/// this (GitHub issue #390).
+/// this.
 /// </summary>
 /// <remarks>
 /// Windows-only: this resolves through WMI

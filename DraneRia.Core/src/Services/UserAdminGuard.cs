@@ -4,7 +4,7 @@ using DraneRia.Core.Models;
 
 namespace DraneRia.Core.Services;
 
-/// <summary>Guards for built-in administrator protection (issue #388).</summary>
+/// <summary>Guards for built-in administrator protection.</summary>
 public static class UserAdminGuard
 {
     public const string BuiltInAdminUsername = "admin";
