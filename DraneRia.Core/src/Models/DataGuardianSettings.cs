@@ -97,7 +97,7 @@ namespace DraneRia.Core.Models
         public static DataGuardianSettings Load(Func<string, string?> get)
         {
             // The frequency key is read twice, so get should return the same value on both calls.
-            var settings = new DataGuardianSettings
+            return new DataGuardianSettings
             {
                 Enabled = get("DataGuardianEnabled") == "1",
                 EntropyThreshold = ParseDouble(get("DataGuardianEntropyThreshold"), DefaultEntropyThreshold, MinEntropyThreshold, MaxEntropyThreshold),
@@ -110,8 +110,6 @@ namespace DraneRia.Core.Models
                     : "Weekly",
                 RpoThresholdHours = ParseInt(get("DataGuardianRpoThresholdHours"), DefaultRpoThresholdHours, MinRpoThresholdHours, MaxRpoThresholdHours),
             };
-
-            return settings;
         }
 
         /// <summary>Formats an entropy threshold for storage or display (e.g. 7.5, 7.25 — no scientific notation, culture-invariant).</summary>

@@ -99,7 +99,7 @@ namespace DraneRia.Core.Services
                 .Select(delegate(Job j) { return j.SourceFolder; })
                 .ToList();
             DateTime now = DateTime.Now;
-            int totalNew = 0;
+            int totalRecorded = 0;
 
             for (int i = 0; i < watchRoots.Count; i++)
             {
@@ -108,7 +108,7 @@ namespace DraneRia.Core.Services
                 // below it is covered too.
                 if (Directory.Exists(root) && !IsPathCoveredByExistingJob(root, existingJobSourcePaths))
                 {
-                    totalNew += EvaluateChildCandidates(root, existingJobSourcePaths, allJobs, now, depth: 1);
+                    totalRecorded += EvaluateChildCandidates(root, existingJobSourcePaths, allJobs, now, depth: 1);
                 }
                 if (progress != null)
                 {
@@ -119,7 +119,7 @@ namespace DraneRia.Core.Services
                 }
             }
 
-            return totalNew;
+            return totalRecorded;
         }
 
         /// <summary>

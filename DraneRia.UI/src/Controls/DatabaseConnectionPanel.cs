@@ -165,12 +165,12 @@ public sealed class DatabaseConnectionPanel : FlowLayoutPanel
     {
         // Any job type outside the port-based list is treated as the Windows/Database
         // authentication case, including unknown or null types.
-        var isSqlServer = !JobTypes.PortBasedDatabaseTypes.Contains(_probeJobType);
+        var showsAuthChoice = !JobTypes.PortBasedDatabaseTypes.Contains(_probeJobType);
 
-        _logonServerLabel.Visible = isSqlServer;
-        _windowsAuthRadio.Visible = isSqlServer;
-        _databaseAuthRadio.Visible = isSqlServer;
-        if (!isSqlServer)
+        _logonServerLabel.Visible = showsAuthChoice;
+        _windowsAuthRadio.Visible = showsAuthChoice;
+        _databaseAuthRadio.Visible = showsAuthChoice;
+        if (!showsAuthChoice)
         {
             // Keeps the credentials enabled while the radios are hidden, so a port-based job never
             // ends up with Windows authentication selected.

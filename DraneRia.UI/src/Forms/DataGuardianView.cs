@@ -232,11 +232,11 @@ namespace DraneRia.UI.Forms
             RefreshAlerts();
 
             // Refresh the whole screen when integrity records or recovery tests change.
-            _integrityService.RecordsChanged += OnIntegrityRecordsChanged;
-            _recoveryTestService.TestsChanged += OnIntegrityRecordsChanged;
+            _integrityService.RecordsChanged += OnRecordsOrTestsChanged;
+            _recoveryTestService.TestsChanged += OnRecordsOrTestsChanged;
             // Unsubscribes from both services when the control is disposed. Otherwise the services
             // would keep this view alive and keep calling into a dead control.
-            Disposed += (_, _) => { _integrityService.RecordsChanged -= OnIntegrityRecordsChanged; _recoveryTestService.TestsChanged -= OnIntegrityRecordsChanged; _toolTip.Dispose(); };
+            Disposed += (_, _) => { _integrityService.RecordsChanged -= OnRecordsOrTestsChanged; _recoveryTestService.TestsChanged -= OnRecordsOrTestsChanged; _toolTip.Dispose(); };
         }
 
         /// <summary>
@@ -244,14 +244,14 @@ namespace DraneRia.UI.Forms
         /// disposed control or one without a handle cannot be invoked, so the event is dropped
         /// rather than throwing.
         /// </summary>
-        private void OnIntegrityRecordsChanged(object? sender, EventArgs e)
+        private void OnRecordsOrTestsChanged(object? sender, EventArgs e)
         {
             if (IsDisposed || !IsHandleCreated) return;
             // Re-posts the same call onto the UI thread. BeginInvoke does not block the raising
             // thread while the screen reloads.
             if (InvokeRequired)
             {
-                BeginInvoke(new Action(() => OnIntegrityRecordsChanged(sender, e)));
+                BeginInvoke(new Action(() => OnRecordsOrTestsChanged(sender, e)));
                 return;
             }
             // A hidden view skips the reload. It catches up the next time RefreshAlerts runs, from
@@ -1338,18 +1338,18 @@ namespace DraneRia.UI.Forms
         /// </summary>
         public static string DescribeHealth(JobHealthReport report)
         {
-            var boolLines = new List<string>
+            var lines = new List<string>
             {
                 $"Health score {report.Health.Score}/100 — {report.Health.Band} (risk {report.Health.Risk})",
                 "RPO: " + report.RpoStatus,
                 string.Empty
             };
             foreach (var component in report.Health.Components)
-                boolLines.Add(component.Applicable ? $"• {component.Name}: {component.Earned:0.#} / {component.Weight:0} — {component.Explanation}" : $"• {component.Name}: not applicable — {component.Explanation}");
-            boolLines.Add(string.Empty);
+                lines.Add(component.Applicable ? $"• {component.Name}: {component.Earned:0.#} / {component.Weight:0} — {component.Explanation}" : $"• {component.Name}: not applicable — {component.Explanation}");
+            lines.Add(string.Empty);
             // Example: 45 earned of 60 possible across applicable items gives 75.
-            boolLines.Add("Score = points earned ÷ points possible for the applicable items, × 100 (a fixed weighted formula, not a prediction).");
-            return string.Join(Environment.NewLine, boolLines);
+            lines.Add("Score = points earned ÷ points possible for the applicable items, × 100 (a fixed weighted formula, not a prediction).");
+            return string.Join(Environment.NewLine, lines);
         }
 
         /// <summary>

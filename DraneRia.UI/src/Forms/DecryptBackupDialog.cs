@@ -101,8 +101,8 @@ namespace DraneRia.UI.Forms
 
                 // Both radios are wired because only the one that changes raises CheckedChanged
                 // reliably, and the row must follow whichever ends up checked.
-                _useJobPasswordRadio.CheckedChanged += (_, _) => UpdateRecoveryKeyFileRowVisibility();
-                _useRecoveryKeyFileRadio.CheckedChanged += (_, _) => UpdateRecoveryKeyFileRowVisibility();
+                _useJobPasswordRadio.CheckedChanged += (_, _) => UpdateRecoveryKeyFileRowEnabled();
+                _useRecoveryKeyFileRadio.CheckedChanged += (_, _) => UpdateRecoveryKeyFileRowEnabled();
 
                 stack.Controls.Add(_useJobPasswordRadio);
                 stack.Controls.Add(_useRecoveryKeyFileRadio);
@@ -209,10 +209,10 @@ namespace DraneRia.UI.Forms
             Controls.Add(stack);
             // Sets the initial enabled state; with a job the password radio starts checked, so the
             // key-file row starts disabled.
-            UpdateRecoveryKeyFileRowVisibility();
+            UpdateRecoveryKeyFileRowEnabled();
         }
 
-        private void UpdateRecoveryKeyFileRowVisibility()
+        private void UpdateRecoveryKeyFileRowEnabled()
         {
             // The Recovery Key File row is only usable while that option is selected.
             _recoveryKeyFilePathBox.Enabled = _useRecoveryKeyFileRadio.Checked;

@@ -988,16 +988,16 @@ namespace DraneRia.UI.Forms
 
             int left = cell.Left + 8;
             int detailsWidth = cell.Width - 16;
-            string commentText = EventLogFieldLimits.CapForDisplay(entry.EventDetails, 4000);
+            string detailsText = EventLogFieldLimits.CapForDisplay(entry.EventDetails, EventLogFieldLimits.EventDetailsMaxLength);
 
-            using (var commentFont = AppFonts.Regular(9.5f))
+            using (var detailsFont = AppFonts.Regular(9.5f))
             {
                 // Measures the wrapped height at the drawing width, so the link position follows
                 // however many lines the details take.
-                int detailHeight = TextRenderer.MeasureText(g, commentText, commentFont,
+                int detailHeight = TextRenderer.MeasureText(g, detailsText, detailsFont,
                     new Size(detailsWidth, int.MaxValue),
                     TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height;
-                TextRenderer.DrawText(g, commentText, commentFont,
+                TextRenderer.DrawText(g, detailsText, detailsFont,
                     new Rectangle(left, cell.Top + 6, detailsWidth, detailHeight),
                     AppColors.Ink70, TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
 
@@ -1010,10 +1010,10 @@ namespace DraneRia.UI.Forms
                 using var linkFont = AppFonts.SemiBold(9f, FontStyle.Underline);
                 Size linkSize = TextRenderer.MeasureText(g, SyncLogLinkText, linkFont,
                     Size.Empty, TextFormatFlags.NoPrefix);
-                int canvasBottomPadding = 2;    // gap between the details text and the link
+                int linkTopGap = 2;    // gap between the details text and the link
                 // The link sits just below the measured details text. Example: a cell top of 120
                 // and a details height of 34 put the link top at 120 + 6 + 34 + 2 = 162.
-                int linkTop = cell.Top + 6 + detailHeight + canvasBottomPadding;
+                int linkTop = cell.Top + 6 + detailHeight + linkTopGap;
                 var linkBounds = new Rectangle(left, linkTop, linkSize.Width, linkSize.Height);
                 TextRenderer.DrawText(g, SyncLogLinkText, linkFont, linkBounds, AppColors.Teal, TextFormatFlags.NoPrefix);
 

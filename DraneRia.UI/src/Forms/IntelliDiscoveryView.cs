@@ -603,8 +603,8 @@ namespace DraneRia.UI.Forms
                 BackColor = AppColors.TealTint,
                 Visible = false
             };
-            Panel topRule = new Panel { Dock = DockStyle.Bottom, Height = 1, BackColor = AppColors.NoticeBarBorder };
-            Panel bottomRule = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = AppColors.NoticeBarBorder };
+            Panel bottomRule = new Panel { Dock = DockStyle.Bottom, Height = 1, BackColor = AppColors.NoticeBarBorder };
+            Panel topRule = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = AppColors.NoticeBarBorder };
 
             FlowLayoutPanel flow = new FlowLayoutPanel
             {
@@ -635,8 +635,8 @@ namespace DraneRia.UI.Forms
 
             panel.Controls.Add(flow);
             panel.Controls.Add(clearLink);
-            panel.Controls.Add(topRule);
             panel.Controls.Add(bottomRule);
+            panel.Controls.Add(topRule);
 
             // The selection flow sits 28 px from the left and is vertically centered. The Clear
             // selection link is right-aligned 28 px from the edge but never closer than 16 px to
@@ -1323,9 +1323,9 @@ namespace DraneRia.UI.Forms
                     // px before the badge so the two never overlap; the sub-line below is not
                     // shortened.
                     int badgeWidth = TextRenderer.MeasureText(badgeText, badgeFont).Width + 16;
-                    (Color badgeBg, Color badgeText2) = GetConfidenceBadgeColors(row.ConfidenceLevel);
+                    (Color badgeBg, Color badgeTextColor) = GetConfidenceBadgeColors(row.ConfidenceLevel);
                     Rectangle badgeRect = new Rectangle(textRight - badgeWidth - 8, cell.Top + 3, badgeWidth + 8, 24);
-                    BadgePainter.Paint(g, badgeRect, badgeText, badgeBg, badgeText2, badgeFont);
+                    BadgePainter.Paint(g, badgeRect, badgeText, badgeBg, badgeTextColor, badgeFont);
                     availableTextRight = textRight - badgeWidth - 14;
                 }
             }

@@ -1239,15 +1239,14 @@ namespace DraneRia.UI.Forms
             _destinationNetworkPanel.Visible = locationType == "NetworkFolder";
             _destinationFtpPanel.Visible = locationType == "FTP";
 
-            bool encryptionEnabled = _encryptionEnabledCheckBox.Checked;
-            bool advisedCompressedZipRequired = encryptionEnabled;
+            bool encryptionForcesZip = _encryptionEnabledCheckBox.Checked;
 
             // FTP destinations and encrypted jobs always use Compressed Zip; the
             // "Same Structure of folders and files" option is disabled for them.
             bool ftpSelected = locationType == "FTP";
             // The zip format is forced here but never switched back, so the user must reselect
             // Same Structure after removing the condition.
-            bool sameStructureDisabled = ftpSelected || advisedCompressedZipRequired;
+            bool sameStructureDisabled = ftpSelected || encryptionForcesZip;
 
             if (sameStructureDisabled)
             {
@@ -1962,11 +1961,11 @@ namespace DraneRia.UI.Forms
             // Minute intervals are kept within 5..1440 and hour intervals within 1..168. A value
             // outside its range is reset to 60 or to 1. For example, 300 minutes switched to hours
             // becomes 1.
-            if (t == "IntervalMinutes" && (_intervalValueNumeric.Value < 5 || _intervalValueNumeric.Value > 1440))
+            if (t == "IntervalMinutes" && (_intervalValueNumeric.Value < JobValidator.MinIntervalMinutes || _intervalValueNumeric.Value > JobValidator.MaxIntervalMinutes))
             {
                 _intervalValueNumeric.Value = 60;
             }
-            else if (t == "IntervalHours" && (_intervalValueNumeric.Value < 1 || _intervalValueNumeric.Value > 168))
+            else if (t == "IntervalHours" && (_intervalValueNumeric.Value < JobValidator.MinIntervalHours || _intervalValueNumeric.Value > JobValidator.MaxIntervalHours))
             {
                 _intervalValueNumeric.Value = 1;
             }
@@ -2249,11 +2248,11 @@ namespace DraneRia.UI.Forms
             bool isFolderJob = ((_jobTypeCombo.SelectedItem as string) ?? "Folder") == "Folder";
             // A network source also skips the scan, because only a local source and a local
             // destination are checked.
-            bool destinationIsLocal = !_sourceNetworkFolderRadio.Checked && LocationTypeFromDisplayText((_destinationLocationTypeCombo.SelectedItem as string) ?? LocalFolderDisplayText) == "LocalFolder";
+            bool sourceAndDestinationAreLocal = !_sourceNetworkFolderRadio.Checked && LocationTypeFromDisplayText((_destinationLocationTypeCombo.SelectedItem as string) ?? LocalFolderDisplayText) == "LocalFolder";
             string sourceFolder = _sourceFolderBox.Text.Trim();
             string destinationFolder = _destinationFolderBox.Text.Trim();
 
-            if (!isFolderJob || !destinationIsLocal || sourceFolder.Length == 0 || destinationFolder.Length == 0 || !Directory.Exists(sourceFolder))
+            if (!isFolderJob || !sourceAndDestinationAreLocal || sourceFolder.Length == 0 || destinationFolder.Length == 0 || !Directory.Exists(sourceFolder))
             {
                 _longPathWarningLabel.Visible = false;
                 return;

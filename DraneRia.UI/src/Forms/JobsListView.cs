@@ -701,7 +701,7 @@ namespace DraneRia.UI.Forms
             // The Actions width is fixed because click hit-testing rebuilds the button rectangles
             // from ActionsColWidth.
             var actionsColumn = new DataGridViewTextBoxColumn { Name = "Actions", HeaderText = "Actions", AutoSizeMode = DataGridViewAutoSizeColumnMode.None, Width = ActionsColWidth, ReadOnly = true };
-            var noVColumn = new DataGridViewTextBoxColumn { Name = "No", HeaderText = "No", AutoSizeMode = DataGridViewAutoSizeColumnMode.None, Width = 40, ReadOnly = true, DefaultCellStyle = new DataGridViewCellStyle { ForeColor = AppColors.Ink35, Padding = new Padding(8, 0, 0, 0) } };
+            var noColumn = new DataGridViewTextBoxColumn { Name = "No", HeaderText = "No", AutoSizeMode = DataGridViewAutoSizeColumnMode.None, Width = 40, ReadOnly = true, DefaultCellStyle = new DataGridViewCellStyle { ForeColor = AppColors.Ink35, Padding = new Padding(8, 0, 0, 0) } };
             var titleColumn = new DataGridViewTextBoxColumn { Name = "JobTitle", HeaderText = "Job Title", FillWeight = 22, ReadOnly = true };
             var typeColumn = new DataGridViewTextBoxColumn { Name = "Type", HeaderText = "Type", FillWeight = 10, ReadOnly = true };
             var sourceDestColumn = new DataGridViewTextBoxColumn { Name = "SourceDest", HeaderText = "Source → Destination", FillWeight = 21, ReadOnly = true };
@@ -711,7 +711,7 @@ namespace DraneRia.UI.Forms
 
             grid.Columns.AddRange(new DataGridViewColumn[]
             {
-                selectColumn, actionsColumn, noVColumn, titleColumn, typeColumn,
+                selectColumn, actionsColumn, noColumn, titleColumn, typeColumn,
                 sourceDestColumn, scheduleColumn, lastRunColumn, nextRunColumn
             });
 
@@ -1056,8 +1056,8 @@ namespace DraneRia.UI.Forms
             // The "no jobs yet" state is decided from the unfiltered total. The "no match" state
             // is decided from the filtered total, so Clear filters is offered only when filters
             // hide existing jobs.
-            int overallActiveCount = _jobsListService.GetCounts(null, null).All;
-            if (overallActiveCount == 0)
+            int overallJobCount = _jobsListService.GetCounts(null, null).All;
+            if (overallJobCount == 0)
             {
                 _emptyStateTitleLabel.Text = "No backup jobs yet";
                 _emptyStateSubtitleLabel.Text = "Create your first job to start protecting data on a schedule.";

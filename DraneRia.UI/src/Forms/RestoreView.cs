@@ -359,11 +359,11 @@ namespace DraneRia.UI.Forms
             string destination = _originalLocationRadio.Checked ? job!.SourceFolder! : _targetFolderBox.Text.Trim();
 
             bool overwrites;
-            string what;
+            string overwriteWarning;
             if (type == JobTypes.Folder)
             {
                 overwrites = Directory.Exists(destination) && Directory.EnumerateFileSystemEntries(destination).Any();
-                what = $"Files in '{destination}' with the same names as files in the backup will be overwritten.";
+                overwriteWarning = $"Files in '{destination}' with the same names as files in the backup will be overwritten.";
             }
             else
             {
@@ -373,9 +373,9 @@ namespace DraneRia.UI.Forms
                     return;
                 }
                 overwrites = _overwriteDatabaseRadio.Checked;
-                what = $"'{databaseName}' on '{_connectionPanel.ServerName}' will be overwritten with the backup's contents.";
+                overwriteWarning = $"'{databaseName}' on '{_connectionPanel.ServerName}' will be overwritten with the backup's contents.";
             }
-            if (overwrites && !RestoreConfirmationDialog.Confirm(FindForm(), "Confirm Restore", what + Environment.NewLine + Environment.NewLine + "This cannot be undone. Continue?"))
+            if (overwrites && !RestoreConfirmationDialog.Confirm(FindForm(), "Confirm Restore", overwriteWarning + Environment.NewLine + Environment.NewLine + "This cannot be undone. Continue?"))
                 return;
 
             _restoreRunning = true;

@@ -727,9 +727,9 @@ namespace DraneRia.UI.Forms
                 Margin = Padding.Empty
             };
 
-            var (languageCard, languageBody) = BuildSectionCard("General", "How Dorrarel starts and behaves on this machine.");
+            var (generalCard, generalBody) = BuildSectionCard("General", "How Dorrarel starts and behaves on this machine.");
 
-            languageBody.Controls.Add(FieldLabel("Language"));
+            generalBody.Controls.Add(FieldLabel("Language"));
             _languageCombo = new ComboBox
             {
                 Width = 240,
@@ -737,7 +737,7 @@ namespace DraneRia.UI.Forms
                 Font = AppFonts.Regular(9.5F),
                 Margin = new Padding(0, 0, 0, 4)
             };
-            languageBody.Controls.Add(_languageCombo);
+            generalBody.Controls.Add(_languageCombo);
 
             _restartNoticeLabel = new Label
             {
@@ -748,24 +748,24 @@ namespace DraneRia.UI.Forms
                 Visible = false,
                 Margin = new Padding(0, 4, 0, 14)
             };
-            languageBody.Controls.Add(_restartNoticeLabel);
+            generalBody.Controls.Add(_restartNoticeLabel);
 
             _autoCheckUpdateCheckBox = MakeExplainedCheckBox(
-                languageBody,
+                generalBody,
                 "Auto check software update",
                 "Checks for a newer release in the background and notifies you.");
 
             _startInTrayCheckBox = MakeExplainedCheckBox(
-                languageBody,
+                generalBody,
                 "Start Application in System Tray",
                 "Dorrarel opens minimised to the notification area.");
 
             _runAtWindowsStartupCheckBox = MakeExplainedCheckBox(
-                languageBody,
+                generalBody,
                 "Run at Windows Startup",
                 "Starts with the machine so scheduled jobs are not missed.");
 
-            section.Controls.Add(languageCard);
+            section.Controls.Add(generalCard);
 
             var (discoveryCard, discoveryBody) = BuildSectionCard("Intelli Data Discovery", "Controls the background scan that suggests unprotected folders and databases.");
             discoveryBody.Controls.Add(FieldLabel("Additional Watch Roots"));
@@ -1099,10 +1099,10 @@ namespace DraneRia.UI.Forms
             _signBackupsCheckBox = MakeExplainedCheckBox(body, "Digitally sign backup files", "Signs each backup's integrity record with this machine's own RSA-2048 key (kept encrypted on this computer, never sent anywhere), so Verify Integrity can report \"fully verified\". Applies while Data Guardian is on.");
             body.Controls.Add(new Label { Text = string.Empty, AutoSize = true, Height = 6, Margin = Padding.Empty });
 
-            _entropyThresholdNumeric = AddThresholdField(body, "Entropy threshold", "bits per byte", "A file rewritten with content this random (8 = fully random) when it wasn't before looks encrypted. Lower = more sensitive.", 6, 7.99M, 2, 0.1M);
-            _extensionBurstThresholdNumeric = AddThresholdField(body, "Extension-change burst", "files per minute", "Alert when this many files are renamed to an unfamiliar extension (e.g. .locked) within a minute.", 2, 1000, 0, 1M);
-            _massModificationThresholdNumeric = AddThresholdField(body, "Mass-modification", "existing files per minute", "Alert when this many existing files are changed, renamed or deleted within a minute (well above the folder's normal rate). Copying new files in doesn't count.", 10, 100000, 0, 10M);
-            _honeypotFileCountNumeric = AddThresholdField(body, "Decoy (honeypot) files", "per monitored folder", "Hidden decoy files nothing should ever touch — any change to one is a Critical alert. 0 turns decoys off.", 0, 10, 0, 1M);
+            _entropyThresholdNumeric = AddThresholdField(body, "Entropy threshold", "bits per byte", "A file rewritten with content this random (8 = fully random) when it wasn't before looks encrypted. Lower = more sensitive.", (decimal)DataGuardianSettings.MinEntropyThreshold, (decimal)DataGuardianSettings.MaxEntropyThreshold, 2, 0.1M);
+            _extensionBurstThresholdNumeric = AddThresholdField(body, "Extension-change burst", "files per minute", "Alert when this many files are renamed to an unfamiliar extension (e.g. .locked) within a minute.", DataGuardianSettings.MinExtensionBurstThreshold, DataGuardianSettings.MaxExtensionBurstThreshold, 0, 1M);
+            _massModificationThresholdNumeric = AddThresholdField(body, "Mass-modification", "existing files per minute", "Alert when this many existing files are changed, renamed or deleted within a minute (well above the folder's normal rate). Copying new files in doesn't count.", DataGuardianSettings.MinMassModificationThreshold, DataGuardianSettings.MaxMassModificationThreshold, 0, 10M);
+            _honeypotFileCountNumeric = AddThresholdField(body, "Decoy (honeypot) files", "per monitored folder", "Hidden decoy files nothing should ever touch — any change to one is a Critical alert. 0 turns decoys off.", DataGuardianSettings.MinHoneypotFileCount, DataGuardianSettings.MaxHoneypotFileCount, 0, 1M);
 
             body.Controls.Add(FieldLabel("Automated recovery test frequency"));
             _recoveryTestFrequencyCombo = new ComboBox

@@ -29,7 +29,7 @@ public sealed class TrayIconController : IDisposable
     private readonly LicenseStateService _licenseStateService;
     private readonly FileLogger _fileLogger;
     private readonly NotifyIcon _trayIcon;
-    private readonly Icon _trayIconHandle;
+    private readonly Icon _plainTrayIcon;
     private readonly Control _uiThreadMarshaller;
     private Icon? _currentBadgeIcon;
     private BalloonTarget _lastBalloonTarget = BalloonTarget.None;
@@ -69,7 +69,7 @@ public sealed class TrayIconController : IDisposable
         _uiThreadMarshaller = new Control();
         _ = _uiThreadMarshaller.Handle; // force handle creation on the UI thread
 
-        _trayIconHandle = CreateTrayIconHandle();
+        _plainTrayIcon = CreatePlainTrayIcon();
 
         var contextMenu = new ContextMenuStrip();
         contextMenu.Items.Add("Open", null, (_, _) => RaiseOpenRequested());
@@ -80,7 +80,7 @@ public sealed class TrayIconController : IDisposable
 
         _trayIcon = new NotifyIcon
         {
-            Icon = _trayIconHandle,
+            Icon = _plainTrayIcon,
             Text = "DORRAREL",
             ContextMenuStrip = contextMenu,
             Visible = true
@@ -266,12 +266,12 @@ public sealed class TrayIconController : IDisposable
 
         if (newCount <= 0)
         {
-            _trayIcon.Icon = _trayIconHandle;
+            _trayIcon.Icon = _plainTrayIcon;
             _currentBadgeIcon = null;
         }
         else
         {
-            _currentBadgeIcon = CreateBadgedTrayIconHandle(newCount);
+            _currentBadgeIcon = CreateBadgedTrayIcon(newCount);
             _trayIcon.Icon = _currentBadgeIcon;
         }
 
@@ -317,7 +317,7 @@ public sealed class TrayIconController : IDisposable
         return bitmap;
     }
 
-    private static Icon CreateBadgedTrayIconHandle(int count)
+    private static Icon CreateBadgedTrayIcon(int count)
     {
         using var bitmap = new Bitmap(32, 32);
         using var graphics = Graphics.FromImage(bitmap);
@@ -349,7 +349,7 @@ public sealed class TrayIconController : IDisposable
         return Icon.FromHandle(bitmap.GetHicon());
     }
 
-    private static Icon CreateTrayIconHandle()
+    private static Icon CreatePlainTrayIcon()
     {
         using var bitmap = new Bitmap(32, 32);
         using var graphics = Graphics.FromImage(bitmap);
@@ -365,7 +365,7 @@ public sealed class TrayIconController : IDisposable
     {
         // The plain icon comes from GetHicon too, but only Dispose is called on it here.
         _trayIcon.Dispose();
-        _trayIconHandle.Dispose();
+        _plainTrayIcon.Dispose();
         if (_currentBadgeIcon is not null)
         {
             DestroyIconHandle(_currentBadgeIcon.Handle);

@@ -174,9 +174,9 @@ namespace DraneRia.UI.Forms
             {
                 // True means the characters stay masked. Ticking "Show password" sets it to false
                 // and unmasks both boxes together, so they never differ.
-                bool showChars = !_showPasswordCheckBox.Checked;
-                _passwordBox.UseSystemPasswordChar = showChars;
-                _confirmPasswordBox.UseSystemPasswordChar = showChars;
+                bool hidePassword = !_showPasswordCheckBox.Checked;
+                _passwordBox.UseSystemPasswordChar = hidePassword;
+                _confirmPasswordBox.UseSystemPasswordChar = hidePassword;
             };
             optionsPanel.Controls.Add(_showPasswordCheckBox);
             optionsPanel.Controls.Add(new Label()

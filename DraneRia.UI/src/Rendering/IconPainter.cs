@@ -48,12 +48,12 @@ namespace DraneRia.UI.Rendering
             using var pen = new Pen(color, 2f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
             // The head diameter is 42% of width, truncated. At width 16 it is 6 px, and the body
             // arc gets height b.Height − 6.
-            int headR = (int)(b.Width * 0.42);
-            var head = new Rectangle(b.Left + (b.Width - headR) / 2, b.Top, headR, headR);
+            int headDiameter = (int)(b.Width * 0.42);
+            var head = new Rectangle(b.Left + (b.Width - headDiameter) / 2, b.Top, headDiameter, headDiameter);
             g.DrawEllipse(pen, head);
             // The body starts 2 px above the head's bottom so the shoulders meet the head with no
             // gap.
-            var body = new Rectangle(b.Left, head.Bottom - 2, b.Width, b.Height - headR);
+            var body = new Rectangle(b.Left, head.Bottom - 2, b.Width, b.Height - headDiameter);
             // A 180° sweep from 180° draws only the upper half of the body ellipse, which gives
             // the shoulders.
             g.DrawArc(pen, body, 180, 180);
@@ -265,11 +265,11 @@ namespace DraneRia.UI.Rendering
 
             // The can's sides are inset 14% and taper another 6% toward the bottom. At width 20
             // that is 2 px, then 1 px more.
-            int topCut = b.Left + (int)(b.Width * 0.14);
-            int bottomCut = b.Right - (int)(b.Width * 0.14);
-            g.DrawLine(pen, topCut, yLid + 2, topCut + (int)(b.Width * 0.06), b.Bottom);
-            g.DrawLine(pen, bottomCut, yLid + 2, bottomCut - (int)(b.Width * 0.06), b.Bottom);
-            g.DrawLine(pen, topCut + (int)(b.Width * 0.06), b.Bottom, bottomCut - (int)(b.Width * 0.06), b.Bottom);
+            int leftSideX = b.Left + (int)(b.Width * 0.14);
+            int rightSideX = b.Right - (int)(b.Width * 0.14);
+            g.DrawLine(pen, leftSideX, yLid + 2, leftSideX + (int)(b.Width * 0.06), b.Bottom);
+            g.DrawLine(pen, rightSideX, yLid + 2, rightSideX - (int)(b.Width * 0.06), b.Bottom);
+            g.DrawLine(pen, leftSideX + (int)(b.Width * 0.06), b.Bottom, rightSideX - (int)(b.Width * 0.06), b.Bottom);
 
             int slatTop = yLid + (int)(b.Height * 0.18);
             // The two slats sit 3 px either side of centre, so their spacing stays fixed at any
@@ -465,12 +465,12 @@ namespace DraneRia.UI.Rendering
             g.DrawArc(pen, circleRect, 240, 200);
             // Arrowheads at the gaps
             int ah = Math.Max(2, b.Width / 5);
-            var topEnd = new Point(circleRect.Left + circleRect.Width, circleRect.Top + circleRect.Height / 2);
+            var rightEnd = new Point(circleRect.Left + circleRect.Width, circleRect.Top + circleRect.Height / 2);
             // The heads use unequal arms, ah and ah/2, and sit at the right and left midpoints of
             // the circle box.
-            g.DrawLines(pen, new[] { new Point(topEnd.X - ah, topEnd.Y - ah), topEnd, new Point(topEnd.X - ah, topEnd.Y + ah / 2) });
-            var botEnd = new Point(circleRect.Left, circleRect.Top + circleRect.Height / 2);
-            g.DrawLines(pen, new[] { new Point(botEnd.X + ah, botEnd.Y + ah), botEnd, new Point(botEnd.X + ah, botEnd.Y - ah / 2) });
+            g.DrawLines(pen, new[] { new Point(rightEnd.X - ah, rightEnd.Y - ah), rightEnd, new Point(rightEnd.X - ah, rightEnd.Y + ah / 2) });
+            var leftEnd = new Point(circleRect.Left, circleRect.Top + circleRect.Height / 2);
+            g.DrawLines(pen, new[] { new Point(leftEnd.X + ah, leftEnd.Y + ah), leftEnd, new Point(leftEnd.X + ah, leftEnd.Y - ah / 2) });
         }
 
         public static void DrawInfoCircle(Graphics g, Rectangle b, Color color)

@@ -64,10 +64,10 @@ SELECT last_insert_rowid();";
                 command.Parameters.AddWithValue("$OperationType", (object)entry.OperationType);
                 command.Parameters.AddWithValue("$DetailLogFilePath", (object)entry.DetailLogFilePath ?? DBNull.Value);
 
-                long nextId = (long)command.ExecuteScalar();
+                long newEventId = (long)command.ExecuteScalar();
                 // The caller's entry is updated with the new row id, as well as the id being
                 // returned.
-                entry.EventId = (int)nextId;
+                entry.EventId = (int)newEventId;
                 return entry.EventId;
             }
         }

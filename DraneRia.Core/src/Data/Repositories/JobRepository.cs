@@ -321,7 +321,7 @@ WHERE JobId = $JobId;";
         /// </summary>
         private static Job MapJob(SqliteDataReader reader)
         {
-            var job = new Job
+            return new Job
             {
                 JobId                                   = reader.GetInt32(reader.GetOrdinal("JobId")),
                 JobTitle                                = reader.GetString(reader.GetOrdinal("JobTitle")),
@@ -397,8 +397,6 @@ WHERE JobId = $JobId;";
                 RecoveryTestEnabled                     = reader.GetBoolean(reader.GetOrdinal("RecoveryTestEnabled")),
                 RpoThresholdHours                       = reader.GetNullableInt32("RpoThresholdHours"),
             };
-
-            return job;
         }
 
         /// <summary>

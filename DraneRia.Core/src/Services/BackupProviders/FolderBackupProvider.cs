@@ -320,7 +320,7 @@ namespace DraneRia.Core.Services.BackupProviders
                         return 0L;
                     }
                 });
-                long bytesRead = 0;
+                long bytesWrittenSoFar = 0;
 
                 using var archive = ZipFile.Open(zipPath, ZipArchiveMode.Create);
                 foreach (var file in filesToCompress)
@@ -332,7 +332,7 @@ namespace DraneRia.Core.Services.BackupProviders
                     // exception aborts the whole archive.
                     try
                     {
-                        BackupZipHelper.AddFileToArchive(archive, file, relative, ref bytesRead, totalSourceBytes, progress);
+                        BackupZipHelper.AddFileToArchive(archive, file, relative, ref bytesWrittenSoFar, totalSourceBytes, progress);
                     }
                     catch (IOException ex)
                     {

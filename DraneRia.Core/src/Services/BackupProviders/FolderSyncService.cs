@@ -192,7 +192,7 @@ namespace DraneRia.Core.Services.BackupProviders
             {
                 FileInfo destInfo = destinationFileInfos[relativePath];
 
-                (long sourceSize, DateTime sourceTimeUtc) = SafeSizeAndTime(destInfo);
+                (long orphanSize, DateTime orphanTimeUtc) = SafeSizeAndTime(destInfo);
 
                 // The grace period uses local LastWriteTime against local now. A
                 // removeFilesAfterDays of 0 or less never ages a file out, so under
@@ -218,11 +218,11 @@ namespace DraneRia.Core.Services.BackupProviders
                         if (deletionResult.FellBackToPermanentReason != null)
                         {
                             fallbackNotices.Add($"{destInfo.FullName} — deleted permanently instead of moved to the Recycle Bin: {deletionResult.FellBackToPermanentReason}.");
-                            detailLines.Add($"Orphaned-deleted-permanent-fallback\t{relativePath}\t{sourceSize}\t{sourceTimeUtc:o}\t{deletionResult.FellBackToPermanentReason}");
+                            detailLines.Add($"Orphaned-deleted-permanent-fallback\t{relativePath}\t{orphanSize}\t{orphanTimeUtc:o}\t{deletionResult.FellBackToPermanentReason}");
                         }
                         else
                         {
-                            detailLines.Add($"Orphaned-deleted\t{relativePath}\t{sourceSize}\t{sourceTimeUtc:o}");
+                            detailLines.Add($"Orphaned-deleted\t{relativePath}\t{orphanSize}\t{orphanTimeUtc:o}");
                         }
 
                         continue;
@@ -234,12 +234,12 @@ namespace DraneRia.Core.Services.BackupProviders
                         // different from an exception.
                         string skipReason = deletionResult?.SkipReason ?? "the requested retention deletion was not available";
                         skippedFiles.Add($"{destInfo.FullName} — retention deletion skipped: {skipReason}");
-                        detailLines.Add($"Orphaned-retention-skipped\t{relativePath}\t{sourceSize}\t{sourceTimeUtc:o}\t{skipReason}");
+                        detailLines.Add($"Orphaned-retention-skipped\t{relativePath}\t{orphanSize}\t{orphanTimeUtc:o}\t{skipReason}");
                     }
                     else
                     {
                         skippedFiles.Add($"{destInfo.FullName} — retention deletion failed: {errorMessage}");
-                        detailLines.Add($"Orphaned-retention-failed\t{relativePath}\t{sourceSize}\t{sourceTimeUtc:o}\t{errorMessage}");
+                        detailLines.Add($"Orphaned-retention-failed\t{relativePath}\t{orphanSize}\t{orphanTimeUtc:o}\t{errorMessage}");
                     }
                 }
 
@@ -247,7 +247,7 @@ namespace DraneRia.Core.Services.BackupProviders
                 // it alone, it is still within the retention grace period, or
                 // its deletion was skipped or failed. It stays untouched.
                 orphanedKept++;
-                detailLines.Add($"Orphaned-kept\t{relativePath}\t{sourceSize}\t{sourceTimeUtc:o}");
+                detailLines.Add($"Orphaned-kept\t{relativePath}\t{orphanSize}\t{orphanTimeUtc:o}");
             }
 
             stopwatch.Stop();

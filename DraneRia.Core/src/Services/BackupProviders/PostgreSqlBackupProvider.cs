@@ -120,9 +120,9 @@ public sealed class PostgreSqlBackupProvider : IBackupProvider
         {
             // Negative (indeterminate) values from the monitor count as 0 inside this database's
             // slice.
-            var centiRaw = rawPercent < 0 ? 0 : rawPercent;
+            var clampedPercent = rawPercent < 0 ? 0 : rawPercent;
             // Example: database index 1 of 4 at 50% gives (1+0.5)/4*100 = 37.5, reported as 37.
-            var combined = (databaseIndex + centiRaw / 100.0) / totalDatabases * 100.0;
+            var combined = (databaseIndex + clampedPercent / 100.0) / totalDatabases * 100.0;
             var overallProgress = (int)combined;
             overallProgress = Math.Min(Math.Max(overallProgress, 0), 100);
             progress.Report(willZip ? BackupZipHelper.ScaleDumpOrExportPhaseProgress(overallProgress) : overallProgress);

@@ -368,13 +368,13 @@ namespace DraneRia.Core.Services.BackupProviders
             // The database globs are prefixed by the sanitized title plus '_'. The Oracle globs
             // also embed the Job ID, which is what lets old-format Oracle files be authorized
             // without a token.
-            string t = BackupZipHelper.SanitizeForFileName(job.JobTitle);
+            string sanitizedTitle = BackupZipHelper.SanitizeForFileName(job.JobTitle);
             return job.JobType switch
             {
-                "MS SQL Server" => new[] { $"{t}_*.bak" },
-                "Oracle" => new[] { $"{t}_{job.JobId}_*.dmp", $"{t}_{job.JobId}_*.log" },
-                "MySQL" => new[] { $"{t}_*.sql" },
-                "PostgreSQL" => new[] { $"{t}_*.backup" },
+                "MS SQL Server" => new[] { $"{sanitizedTitle}_*.bak" },
+                "Oracle" => new[] { $"{sanitizedTitle}_{job.JobId}_*.dmp", $"{sanitizedTitle}_{job.JobId}_*.log" },
+                "MySQL" => new[] { $"{sanitizedTitle}_*.sql" },
+                "PostgreSQL" => new[] { $"{sanitizedTitle}_*.backup" },
                 _ => Array.Empty<string>()
             };
         }

@@ -152,16 +152,16 @@ public static class BackupEncryptionService
         Task.Run(() =>
         {
             using var input = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, FileOptions.SequentialScan);
-            long macLength = input.Length - TagSize;
+            long authenticatedLength = input.Length - TagSize;
             var header = new byte[FileHeader.Length + IvSize];
-            if (macLength < header.Length || input.Read(header, 0, header.Length) != header.Length
+            if (authenticatedLength < header.Length || input.Read(header, 0, header.Length) != header.Length
                 || !Slice(header, 0, FileHeader.Length).SequenceEqual(FileHeader))
                 throw new CryptographicException("The file is not an encrypted backup.");
 
             using (var hmac = new HMACSHA256(MacKey(dek)))
             {
                 hmac.TransformBlock(header, 0, header.Length, null, 0);
-                Copy(input, (buffer, offset, count) => hmac.TransformBlock(buffer, offset, count, null, 0), macLength - header.Length, progress, 0, 50);
+                Copy(input, (buffer, offset, count) => hmac.TransformBlock(buffer, offset, count, null, 0), authenticatedLength - header.Length, progress, 0, 50);
                 hmac.TransformFinalBlock(new byte[0], 0, 0);
                 var tag = new byte[TagSize];
                 if (input.Read(tag, 0, TagSize) != TagSize || !FixedTimeEquals(tag, hmac.Hash))
@@ -173,7 +173,7 @@ public static class BackupEncryptionService
             input.Position = header.Length;
             using var output = new FileStream(destinationPath, FileMode.Create, FileAccess.Write);
             using var crypto = new CryptoStream(output, aes.CreateDecryptor(), CryptoStreamMode.Write);
-            Copy(input, crypto.Write, macLength - header.Length, progress, 50, 50);
+            Copy(input, crypto.Write, authenticatedLength - header.Length, progress, 50, 50);
         });
 
     private static void Copy(Stream input, Action<byte[], int, int> write, long count, IProgress<int>? progress, int startPercent, int spanPercent)
