@@ -14,7 +14,7 @@ namespace DraneRia.Core.Models
         public JobsListSortColumn Sort { get; set; } = JobsListSortColumn.NextRun;
         public bool SortDescending { get; set; }
         public int Page { get; set; } = 1;
-        public int PageSize { get; set; } = 10;
+        public int PageSize { get; set; } = JobListPaging.DefaultPageSize;
     }
 
     public sealed class JobsListRow

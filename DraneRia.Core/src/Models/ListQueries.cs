@@ -23,7 +23,7 @@ public sealed class DiscoveryListQuery
 public sealed class DashboardJobListQuery
 {
     public int Page { get; set; } = 1;
-    public int PageSize { get; set; } = 10;
+    public int PageSize { get; set; } = JobListPaging.DefaultPageSize;
     public string? Search { get; set; }
 }
 

@@ -103,7 +103,7 @@ public sealed class DashboardService : IDashboardService
     {
         int page = Math.Max(1, query.Page);
         // A page size not in the allowed list falls back to 10 rather than being rejected.
-        int pageSize = JobListPaging.PageSizeOptions.Contains(query.PageSize) ? query.PageSize : 10;
+        int pageSize = JobListPaging.PageSizeOptions.Contains(query.PageSize) ? query.PageSize : JobListPaging.DefaultPageSize;
         // Blank or whitespace-only search becomes null, which disables the filter through the
         // $search IS NULL branch.
         string? search = string.IsNullOrWhiteSpace(query.Search) ? null : query.Search.Trim();

@@ -94,7 +94,7 @@ namespace DraneRia.Core.Services
             // Any page size outside the allowed options falls back to 10 rather than failing.
             int pageSize = JobListPaging.PageSizeOptions.Contains(query.PageSize)
                 ? query.PageSize
-                : 10;
+                : JobListPaging.DefaultPageSize;
             int page = Math.Max(1, query.Page);
             string? normalizedSearch = Normalize(query.Search);
 

@@ -128,7 +128,7 @@ namespace DraneRia.Core.Services
                 "OnFileChange" => $"On file change ({FormatQuietPeriod(job.FileChangeDebounceSeconds)} quiet)",
                 "ContinuousProtection" => $"Continuous Protection ({FormatQuietPeriod(job.FileChangeDebounceSeconds)})",
                 "Weekly" => $"Weekly {job.WeekdaysCsv} {times}",
-                "Monthly" => $"Monthly {(job.IntervalValue == -1 ? "last day" : $"day {job.IntervalValue}")} {times}",
+                "Monthly" => $"Monthly {(job.IntervalValue == TriggerTypes.LastDayOfMonth ? "last day" : $"day {job.IntervalValue}")} {times}",
                 // Daily
                 _ => FormatSchedule(Math.Max(1, job.IntervalValue ?? job.EveryDays), job.StartDateTime)
             };

@@ -9,7 +9,7 @@ namespace DraneRia.Core.Services
         {
             // Messages up to 4000 chars pass through unchanged and keep the existing side log
             // path.
-            if (rawMessage == null || rawMessage.Length <= 4000)
+            if (rawMessage == null || rawMessage.Length <= DraneRia.Core.Models.EventLogFieldLimits.EventDetailsMaxLength)
                 return (rawMessage, existingDetailLogFilePath);
 
             // An existing side log is reused instead of writing another; if writing fails the
@@ -20,7 +20,7 @@ namespace DraneRia.Core.Services
                 : "... (truncated, see full log for details)";
             // Kept text plus newline plus notice totals at most 4000 chars, so the stored value
             // never exceeds the cap.
-            int keep = Math.Max(0, 4000 - notice.Length - Environment.NewLine.Length);
+            int keep = Math.Max(0, DraneRia.Core.Models.EventLogFieldLimits.EventDetailsMaxLength - notice.Length - Environment.NewLine.Length);
             return (rawMessage.Substring(0, keep) + Environment.NewLine + notice, detailLogFilePath);
         }
 

@@ -21,7 +21,7 @@ namespace DraneRia.Core.Services
         {
             int pageSize = JobListPaging.PageSizeOptions.Contains(query.PageSize)
                 ? query.PageSize
-                : 10;
+                : JobListPaging.DefaultPageSize;
             // Same paging rules as the discovered item list: fallback size 10, page at least 1,
             // later clamped to the last page.
             int page = Math.Max(1, query.Page);

@@ -16,7 +16,7 @@ namespace DraneRia.Core.Services
             int parsed;
             // Unparsable, missing or out-of-range values (below 1 or above 3650) all fall back to
             // 30 days.
-            int retentionDays = int.TryParse(appSettingsRepository.Get("RemoveFilesAfterDays"), out parsed) && parsed >= 1 && parsed <= 3650 ? parsed : DefaultRetentionDays;
+            int retentionDays = int.TryParse(appSettingsRepository.Get("RemoveFilesAfterDays"), out parsed) && parsed >= JobValidator.MinRetentionDays && parsed <= JobValidator.MaxRetentionDays ? parsed : DefaultRetentionDays;
             string stored = appSettingsRepository.Get("DeletedItemVersioning");
             return new Job
             {

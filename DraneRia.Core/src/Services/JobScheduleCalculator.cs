@@ -91,10 +91,10 @@ namespace DraneRia.Core.Services
                 // month's last day; a day past the end of a shorter month
                 // clamps to that month's last day.
                 case "Monthly":
-                    var dayOfMonth = job.IntervalValue ?? -1;
+                    var dayOfMonth = job.IntervalValue ?? TriggerTypes.LastDayOfMonth;
                     // Anything other than -1 outside 1..31 cannot name a day, so the job gets no
                     // next run.
-                    if (dayOfMonth != -1 && (dayOfMonth < 1 || dayOfMonth > 31))
+                    if (dayOfMonth != TriggerTypes.LastDayOfMonth && (dayOfMonth < JobValidator.MinDayOfMonth || dayOfMonth > JobValidator.MaxDayOfMonth))
                     {
                         return null;
                     }
@@ -155,7 +155,7 @@ namespace DraneRia.Core.Services
         public static int ResolveMonthlyDay(int dayOfMonth, int year, int month)
         {
             var daysInMonth = DateTime.DaysInMonth(year, month);
-            return dayOfMonth == -1
+            return dayOfMonth == TriggerTypes.LastDayOfMonth
                 ? daysInMonth
                 : Math.Min(dayOfMonth, daysInMonth);
         }

@@ -84,7 +84,7 @@ namespace DraneRia.Core.Services
                     int day = job.IntervalValue ?? 0;
                     // -1 is the one value outside 1 to 31 that is accepted and stands for the last
                     // day of the month; 0, which a null IntervalValue also becomes, is rejected.
-                    if (day != -1 && (day < MinDayOfMonth || day > MaxDayOfMonth))
+                    if (day != TriggerTypes.LastDayOfMonth && (day < MinDayOfMonth || day > MaxDayOfMonth))
                         errors.Add($"Day of month must be between {MinDayOfMonth} and {MaxDayOfMonth}, or tick 'Last day of the month'.");
                     break;
                 }

@@ -31,7 +31,7 @@ public sealed class JobsListService : IJobsListService
 
     public JobsListPage GetPage(JobsListQuery query)
     {
-        int pageSize = JobListPaging.PageSizeOptions.Contains(query.PageSize) ? query.PageSize : 10;
+        int pageSize = JobListPaging.PageSizeOptions.Contains(query.PageSize) ? query.PageSize : JobListPaging.DefaultPageSize;
         List<JobsListRow> rows = Filter(_jobRepository.GetAll(), query.Search, query.JobType)
             .Where(j => MatchesStatus(j, query.Status))
             .Select(ToRow)

@@ -55,7 +55,7 @@ public sealed class UsersListService : IUsersListService
     {
         // Page sizes outside the allowed list fall back to 10 instead of being trusted from the
         // query.
-        var pageSize = JobListPaging.PageSizeOptions.Contains(query.PageSize) ? query.PageSize : 10;
+        var pageSize = JobListPaging.PageSizeOptions.Contains(query.PageSize) ? query.PageSize : JobListPaging.DefaultPageSize;
         var page = Math.Max(1, query.Page);
         var normalizedSearch = Normalize(query.Search);
         var statusClause = StatusClause(query.Status);

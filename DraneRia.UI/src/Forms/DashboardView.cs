@@ -714,7 +714,7 @@ namespace DraneRia.UI.Forms
         private void ReloadJobListPage()
         {
             // Falls back to 10 rows if the combo holds no int selection.
-            var pageSize = _pageSizeCombo.SelectedItem is int size ? size : 10;
+            var pageSize = _pageSizeCombo.SelectedItem is int size ? size : JobListPaging.DefaultPageSize;
             var result = _dashboardService.GetJobListPage(new DashboardJobListQuery
             {
                 Page = _currentPage,

@@ -669,7 +669,7 @@ namespace DraneRia.UI.Forms
         /// <summary>
         /// Falls back to 10 when nothing usable is selected.
         /// </summary>
-        private int SelectedPageSize => _pageSizeCombo.SelectedItem is int size ? size : 10;
+        private int SelectedPageSize => _pageSizeCombo.SelectedItem is int size ? size : JobListPaging.DefaultPageSize;
 
         private EventLogListQuery BuildQuery()
         {
@@ -845,7 +845,7 @@ namespace DraneRia.UI.Forms
                 // Uses the same 4000-character cap as PaintEventDetailsCell. The grid sizes the
                 // row from this cell value while the painter draws its own text, so the two must
                 // match for the row to fit.
-                string detailsText = EventLogFieldLimits.CapForDisplay(entry.EventDetails, 4000);
+                string detailsText = EventLogFieldLimits.CapForDisplay(entry.EventDetails, EventLogFieldLimits.EventDetailsMaxLength);
                 // The extra line holds the link text only so that AllCells row autosizing leaves
                 // room for the link. The painter draws the link itself.
                 string detailsCell = hasSyncLog

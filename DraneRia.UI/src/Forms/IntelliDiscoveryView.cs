@@ -869,7 +869,7 @@ namespace DraneRia.UI.Forms
                 {
                     return size;
                 }
-                return 10;
+                return JobListPaging.DefaultPageSize;
             }
         }
 

@@ -426,7 +426,7 @@ namespace DraneRia.UI.Forms
 
             panel.Controls.Add(CreateFieldLabel("Remove this job's backup files after"));
             var daysRow = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, WrapContents = false, Margin = new Padding(0, 0, 0, 20) };
-            _retentionDaysNumeric = new NumericUpDown { Minimum = 0, Maximum = 3650, Width = 90, Margin = new Padding(0, 0, 8, 0) };
+            _retentionDaysNumeric = new NumericUpDown { Minimum = 0, Maximum = JobValidator.MaxRetentionDays, Width = 90, Margin = new Padding(0, 0, 8, 0) };
             daysRow.Controls.Add(_retentionDaysNumeric);
             daysRow.Controls.Add(new Label { Text = "Days", AutoSize = true, Margin = new Padding(0, 6, 0, 0) });
             panel.Controls.Add(daysRow);
@@ -498,7 +498,7 @@ namespace DraneRia.UI.Forms
             };
             panel.Controls.Add(_rpoOverrideCheckBox);
             var rpoRow = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, WrapContents = false, Margin = new Padding(20, 0, 0, 2) };
-            _rpoHoursNumeric = new NumericUpDown { Minimum = 0, Maximum = 8760, Value = 48, Width = 90, Margin = new Padding(0, 0, 8, 0), Enabled = false };
+            _rpoHoursNumeric = new NumericUpDown { Minimum = 0, Maximum = DataGuardianSettings.MaxRpoThresholdHours, Value = DataGuardianSettings.DefaultRpoThresholdHours, Width = 90, Margin = new Padding(0, 0, 8, 0), Enabled = false };
             rpoRow.Controls.Add(_rpoHoursNumeric);
             rpoRow.Controls.Add(new Label { Text = "hours  (0 = don't monitor this job's RPO)", AutoSize = true, Margin = new Padding(0, 6, 0, 0) });
             panel.Controls.Add(rpoRow);
@@ -782,7 +782,7 @@ namespace DraneRia.UI.Forms
             var titleAndStatusRow = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, WrapContents = false, Margin = new Padding(0, 0, 0, 12) };
             var titlePanel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, Margin = new Padding(0, 0, 32, 0) };
             titlePanel.Controls.Add(CreateFieldLabel("Job Title (max 50 characters)"));
-            _jobTitleBox = new TextBox { Width = 470, MaxLength = 50 };
+            _jobTitleBox = new TextBox { Width = 470, MaxLength = JobValidator.MaxJobTitleLength };
             _jobTitleBox.TextChanged += (_, _) => UpdateContextStrip();
             titlePanel.Controls.Add(_jobTitleBox);
             titleAndStatusRow.Controls.Add(titlePanel);
@@ -796,7 +796,7 @@ namespace DraneRia.UI.Forms
             panel.Controls.Add(titleAndStatusRow);
 
             panel.Controls.Add(CreateFieldLabel("Job Details (max 200 characters)"));
-            _jobDetailsBox = new TextBox { Width = 620, Height = 56, Multiline = true, MaxLength = 200, Margin = new Padding(0, 0, 0, 16) };
+            _jobDetailsBox = new TextBox { Width = 620, Height = 56, Multiline = true, MaxLength = JobValidator.MaxJobDetailsLength, Margin = new Padding(0, 0, 0, 16) };
             panel.Controls.Add(_jobDetailsBox);
 
             panel.Controls.Add(CreateFieldLabel("Job Type"));
@@ -1740,7 +1740,7 @@ namespace DraneRia.UI.Forms
             // Quiet period for file-watch triggers: the run starts once changes have stopped for this long.
             _debounceRow = CreateTriggerRow();
             _debounceRow.Controls.Add(new Label { Text = "Run after", AutoSize = true, Margin = new Padding(0, 6, 8, 0), Font = AppFonts.Bold(9.5f) });
-            _debounceSecondsNumeric = new NumericUpDown { Minimum = 0, Maximum = 86400, Width = 90, Margin = new Padding(0, 2, 8, 0) };
+            _debounceSecondsNumeric = new NumericUpDown { Minimum = 0, Maximum = JobValidator.MaxFileChangeDebounceSeconds, Width = 90, Margin = new Padding(0, 2, 8, 0) };
             _debounceSecondsNumeric.ValueChanged += (_, _) => UpdateDebounceFriendlyText();
             _debounceRow.Controls.Add(_debounceSecondsNumeric);
             _debounceRow.Controls.Add(new Label { Text = "seconds of no further changes", AutoSize = true, Margin = new Padding(0, 6, 8, 0) });
@@ -1782,7 +1782,7 @@ namespace DraneRia.UI.Forms
 
             _dailyRow = CreateTriggerRow();
             _dailyRow.Controls.Add(new Label { Text = "Every", AutoSize = true, Margin = new Padding(0, 6, 8, 0), Font = AppFonts.Bold(9.5f) });
-            _everyDaysNumeric = new NumericUpDown { Minimum = 1, Maximum = 365, Width = 80, Margin = new Padding(0, 2, 8, 0) };
+            _everyDaysNumeric = new NumericUpDown { Minimum = JobValidator.MinEveryDays, Maximum = JobValidator.MaxEveryDays, Width = 80, Margin = new Padding(0, 2, 8, 0) };
             _dailyRow.Controls.Add(_everyDaysNumeric);
             _dailyRow.Controls.Add(new Label { Text = "day(s)", AutoSize = true, Margin = new Padding(0, 6, 0, 0) });
             content.Controls.Add(_dailyRow);
@@ -1799,7 +1799,7 @@ namespace DraneRia.UI.Forms
 
             _monthlyRow = CreateTriggerRow();
             _monthlyRow.Controls.Add(new Label { Text = "Day of month", AutoSize = true, Margin = new Padding(0, 6, 8, 0), Font = AppFonts.Bold(9.5f) });
-            _dayOfMonthNumeric = new NumericUpDown { Minimum = 1, Maximum = 31, Width = 80, Margin = new Padding(0, 2, 12, 0) };
+            _dayOfMonthNumeric = new NumericUpDown { Minimum = JobValidator.MinDayOfMonth, Maximum = JobValidator.MaxDayOfMonth, Width = 80, Margin = new Padding(0, 2, 12, 0) };
             _monthlyRow.Controls.Add(_dayOfMonthNumeric);
             _lastDayOfMonthCheckBox = new CheckBox { Text = "Last day of the month", AutoSize = true, Margin = new Padding(0, 4, 0, 0) };
             _lastDayOfMonthCheckBox.CheckedChanged += (_, _) => _dayOfMonthNumeric.Enabled = !_lastDayOfMonthCheckBox.Checked;
@@ -2067,7 +2067,7 @@ namespace DraneRia.UI.Forms
             // Daily jobs prefer IntervalValue and fall back to EveryDays. The result is clamped to
             // 1..365, so 0 or a negative value shows as 1.
             int resolvedEveryDays = resolvedTriggerType == "Daily" ? (job.IntervalValue ?? job.EveryDays) : job.EveryDays;
-            _everyDaysNumeric.Value = Math.Min(Math.Max(resolvedEveryDays, 1), 365);
+            _everyDaysNumeric.Value = Math.Min(Math.Max(resolvedEveryDays, JobValidator.MinEveryDays), JobValidator.MaxEveryDays);
             HashSet<DayOfWeek> weekdays = TriggerTypes.ParseWeekdays(job.WeekdaysCsv);
             foreach (KeyValuePair<DayOfWeek, CheckBox> weekdayCheckBox in _weekdayCheckBoxes)
             {
@@ -2075,10 +2075,10 @@ namespace DraneRia.UI.Forms
             }
 
             bool isMonthly = resolvedTriggerType == "Monthly";
-            _lastDayOfMonthCheckBox.Checked = isMonthly && job.IntervalValue == -1;
+            _lastDayOfMonthCheckBox.Checked = isMonthly && job.IntervalValue == TriggerTypes.LastDayOfMonth;
             // Only values from 1 to 31 are shown; -1, meaning last day, and anything else show as
             // day 1.
-            _dayOfMonthNumeric.Value = isMonthly && job.IntervalValue != null && job.IntervalValue >= 1 && job.IntervalValue <= 31 ? job.IntervalValue.Value : 1;
+            _dayOfMonthNumeric.Value = isMonthly && job.IntervalValue != null && job.IntervalValue >= JobValidator.MinDayOfMonth && job.IntervalValue <= JobValidator.MaxDayOfMonth ? job.IntervalValue.Value : 1;
 
             _startDateTimePicker.Value = job.StartDateTime == default ? DateTime.Today.AddHours(17) : job.StartDateTime;
 
@@ -2158,7 +2158,7 @@ namespace DraneRia.UI.Forms
                 case "Monthly":
                     // -1 is stored to mean "last day of the month"; PopulateTriggerFieldsFromJob
                     // reads it back the same way.
-                    _job.IntervalValue = _lastDayOfMonthCheckBox.Checked ? -1 : (int)_dayOfMonthNumeric.Value;
+                    _job.IntervalValue = _lastDayOfMonthCheckBox.Checked ? TriggerTypes.LastDayOfMonth : (int)_dayOfMonthNumeric.Value;
                     _job.WeekdaysCsv = null;
                     _job.EveryDays = 1;
                     break;

@@ -965,7 +965,7 @@ namespace DraneRia.UI.Forms
         /// <summary>
         /// Falls back to 10 if no size is selected.
         /// </summary>
-        private int SelectedPageSize => _pageSizeCombo.SelectedItem is int size ? size : 10;
+        private int SelectedPageSize => _pageSizeCombo.SelectedItem is int size ? size : JobListPaging.DefaultPageSize;
 
         private void RefreshCountsAndMeta()
         {
@@ -1925,9 +1925,9 @@ namespace DraneRia.UI.Forms
             // Titles are cut to 50 characters. Both the lookup and the returned value use the
             // trimmed form, so the uniqueness check is made against the title that is actually
             // saved.
-            static string Trim(string s) => s.Length <= 50
+            static string Trim(string s) => s.Length <= JobValidator.MaxJobTitleLength
                 ? s
-                : s.Substring(0, 50);
+                : s.Substring(0, JobValidator.MaxJobTitleLength);
 
             string baseTitle = originalTitle + " (Copy)";
             // The first copy is "Title (Copy)". Later ones are numbered from 2, for example "Title

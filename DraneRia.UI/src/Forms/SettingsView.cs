@@ -1118,7 +1118,7 @@ namespace DraneRia.UI.Forms
             recoveryTestHint.Margin = new Padding(0, 0, 0, 12);
             body.Controls.Add(recoveryTestHint);
 
-            _rpoThresholdNumeric = AddThresholdField(body, "RPO threshold", "hours", "Warn when a job's last successful backup is older than this (a job can override it in its own settings).", 1, 8760, 0, 1M);
+            _rpoThresholdNumeric = AddThresholdField(body, "RPO threshold", "hours", "Warn when a job's last successful backup is older than this (a job can override it in its own settings).", DataGuardianSettings.MinRpoThresholdHours, DataGuardianSettings.MaxRpoThresholdHours, 0, 1M);
 
             _dataGuardianReadOnlyNote = new Label
             {

@@ -104,9 +104,9 @@ namespace DraneRia.UI.Forms
             bodyStack.Controls.Add(FieldLabelRow(
                 label: "Username",
                 required: true,
-                rightHint: $"max {20} characters"));
+                rightHint: $"max {UserValidator.MaxUsernameLength} characters"));
             _usernameBox = MakeInput(FieldWidth);
-            _usernameBox.MaxLength = 20;
+            _usernameBox.MaxLength = UserValidator.MaxUsernameLength;
             bodyStack.Controls.Add(_usernameBox);
             bodyStack.Controls.Add(SubHint("Used to sign in.", new Padding(0, 4, 0, 14)));
             FlowLayoutPanel passwordRowPanel = new FlowLayoutPanel()
@@ -130,10 +130,10 @@ namespace DraneRia.UI.Forms
             passwordColumn.Controls.Add(FieldLabelRow(label: "Password", required: true, width: HalfFieldWidth));
             _passwordBox = MakeInput(HalfFieldWidth);
             _passwordBox.UseSystemPasswordChar = true;
-            _passwordBox.MaxLength = 30;
+            _passwordBox.MaxLength = UserValidator.MaxPasswordLength;
             passwordColumn.Controls.Add(_passwordBox);
             passwordColumn.Controls.Add(SubHint(
-                $"{8}–{30} characters",
+                $"{UserValidator.MinPasswordLength}–{UserValidator.MaxPasswordLength} characters",
                 new Padding(0, 4, 0, 0)));
             FlowLayoutPanel confirmColumn = new FlowLayoutPanel()
             {
@@ -147,7 +147,7 @@ namespace DraneRia.UI.Forms
             confirmColumn.Controls.Add(FieldLabelRow(label: "Confirm Password", required: true, width: HalfFieldWidth));
             _confirmPasswordBox = MakeInput(HalfFieldWidth);
             _confirmPasswordBox.UseSystemPasswordChar = true;
-            _confirmPasswordBox.MaxLength = 30;
+            _confirmPasswordBox.MaxLength = UserValidator.MaxPasswordLength;
             confirmColumn.Controls.Add(_confirmPasswordBox);
             confirmColumn.Controls.Add(SubHint("Must match the password above", new Padding(0, 4, 0, 0)));
             passwordRowPanel.Controls.Add(passwordColumn);
@@ -202,10 +202,10 @@ namespace DraneRia.UI.Forms
             bodyStack.Controls.Add(FieldLabelRow(
                 label: "Role",
                 required: false,
-                rightHint: $"max {50} characters",
+                rightHint: $"max {UserValidator.MaxRoleLength} characters",
                 topMargin: 14));
             _roleBox = MakeInput(FieldWidth);
-            _roleBox.MaxLength = 50;
+            _roleBox.MaxLength = UserValidator.MaxRoleLength;
             bodyStack.Controls.Add(_roleBox);
             bodyStack.Controls.Add(SubHint("A note for your own reference. It does not grant anything — permissions are set under Access Rights.",
                 new Padding(0, 4, 0, 12)));
@@ -301,7 +301,7 @@ namespace DraneRia.UI.Forms
             CancelButton = cancelButton;
             return footerPanel;
         }
-        private static Control FieldLabelRow(string label, bool required, string rightHint = null, int width = 584, int topMargin = 0)
+        private static Control FieldLabelRow(string label, bool required, string rightHint = null, int width = FieldWidth, int topMargin = 0)
         {
             Panel row = new Panel()
             {

@@ -59,7 +59,7 @@ SELECT last_insert_rowid();";
                 command.Parameters.AddWithValue("$EventType", (object)entry.EventType);
 
                 // Caps for the fields that might hold unbounded content
-                command.Parameters.AddWithValue("$EventDetails", (object)CapForStorage(entry.EventDetails, 4000) ?? DBNull.Value);
+                command.Parameters.AddWithValue("$EventDetails", (object)CapForStorage(entry.EventDetails, EventLogFieldLimits.EventDetailsMaxLength) ?? DBNull.Value);
                 command.Parameters.AddWithValue("$ActionRequired", (object)CapForStorage(entry.ActionRequired, 2000) ?? DBNull.Value);
                 command.Parameters.AddWithValue("$OperationType", (object)entry.OperationType);
                 command.Parameters.AddWithValue("$DetailLogFilePath", (object)entry.DetailLogFilePath ?? DBNull.Value);

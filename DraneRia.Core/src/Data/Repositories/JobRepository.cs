@@ -421,7 +421,7 @@ WHERE JobId = $JobId;";
                 // read as 0, so 3651 reads as 0, not as 3650. Reading as a 64-bit integer first
                 // means a stored value beyond the range of int still lands in the check and
                 // becomes 0 instead of overflowing.
-                return value is >= 1 and <= 3650 ? (int)value : 0;
+                return value is >= DraneRia.Core.Services.JobValidator.MinRetentionDays and <= DraneRia.Core.Services.JobValidator.MaxRetentionDays ? (int)value : 0;
             }
             catch (Exception ex) when (ex is InvalidCastException or FormatException or OverflowException)
             {

@@ -173,7 +173,7 @@ namespace DraneRia.Core.Services.BackupProviders
 
         private static string BuildMysqldumpArguments(Job job, List<string> databaseNames, string dumpPath)
         {
-            int port = job.DbPort ?? 3306;
+            int port = job.DbPort ?? MySqlConnectionStringHelper.DefaultPort;
 
             // Each database name is quoted separately so a name with spaces stays one argument to
             // --databases.

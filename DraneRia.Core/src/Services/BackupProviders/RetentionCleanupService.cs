@@ -35,8 +35,8 @@ namespace DraneRia.Core.Services.BackupProviders
 
             // Ages outside 1..3650 days stop the whole run; zero or a negative value would
             // otherwise put the cutoff at or after now and make every matching file eligible.
-            if (removeFilesAfterDays < 1 ||
-                removeFilesAfterDays > 3650)
+            if (removeFilesAfterDays < JobValidator.MinRetentionDays ||
+                removeFilesAfterDays > JobValidator.MaxRetentionDays)
             {
                 return WarningOnly(
                     $"Retention was skipped for job '{job.JobTitle}' (ID {job.JobId}) because its retention age " +

@@ -628,7 +628,7 @@ namespace DraneRia.Core.Services.DataGuardian
 
                 // At most 65536 bytes (64 KiB) are read per sample, bounding the cost of large
                 // files.
-                var signal = monitor.OnEntropySample(path, ShannonEntropy.SampleFile(path, 65536));
+                var signal = monitor.OnEntropySample(path, ShannonEntropy.SampleFile(path, ShannonEntropy.DefaultSampleBytes));
                 if (signal != null)
                 {
                     RecordSignal(jobId, signal);

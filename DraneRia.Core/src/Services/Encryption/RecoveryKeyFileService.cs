@@ -31,7 +31,7 @@ namespace DraneRia.Core.Services.Encryption
             // step when adding a key.
             var payload = new Dictionary<string, object>
             {
-                ["formatVersion"] = 2,
+                ["formatVersion"] = RecoveryKeyFileData.CurrentFormatVersion,
                 ["jobTitle"] = job.JobTitle,
                 ["exportedDate"] = DateTime.Now.ToString("o"),
                 ["encryptionAlgorithm"] = job.EncryptionAlgorithm,

@@ -129,7 +129,7 @@ namespace DraneRia.Core.Services.RestoreProviders
         private static string BuildMysqlArguments(MySqlRestoreRequest request)
         {
             // Defaults to 3306 when the request leaves the port unset.
-            int port = request.Port ?? 3306;
+            int port = request.Port ?? MySqlConnectionStringHelper.DefaultPort;
             return $"--host={EscapeArgument(request.ServerName)} " +
                    $"--port={port} " +
                    $"--user={EscapeArgument(request.Username ?? string.Empty)} " +

@@ -153,7 +153,7 @@ public sealed class PostgreSqlRestoreProvider
     private static string BuildPgRestoreArguments(PostgreSqlRestoreRequest request, string backupPath)
     {
         // 5432 is PostgreSQL's default port.
-        var port = request.Port ?? 5432;
+        var port = request.Port ?? PostgreSqlConnectionStringHelper.DefaultPort;
         // Only for Overwrite (an existing database) are objects dropped first; a freshly created
         // database has nothing to clean. The trailing space keeps the following flag separate.
         var cleanFlags = request.IsNewDatabase ? string.Empty : "--clean --if-exists ";
