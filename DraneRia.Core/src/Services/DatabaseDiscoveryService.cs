@@ -114,10 +114,9 @@ namespace DraneRia.Core.Services
 
                 foreach (var instanceName in key.GetValueNames())
                 {
-                    var serverAddress = string.Equals(instanceName, "MSSQLSERVER", StringComparison.OrdinalIgnoreCase)
+                    serverAddresses.Add(string.Equals(instanceName, "MSSQLSERVER", StringComparison.OrdinalIgnoreCase)
                         ? Environment.MachineName
-                        : $"{Environment.MachineName}\\{instanceName}";
-                    serverAddresses.Add(serverAddress);
+                        : $"{Environment.MachineName}\\{instanceName}");
                 }
             }
             catch (Exception ex) when (ex is SecurityException or UnauthorizedAccessException or IOException)

@@ -163,9 +163,7 @@ namespace DraneRia.Core.Services
 
             foreach (var dir in Directory.EnumerateDirectories(sourceDir))
             {
-                long copiedBeforeChild = totalCopiedHere;
-                long childCopied = await CopyDirectoryRecursiveWithRetryAsync(dir, Path.Combine(destDir, Path.GetFileName(dir)), totalBytes, progress, state, skippedFiles, delayAsync);
-                totalCopiedHere = copiedBeforeChild + childCopied;
+                totalCopiedHere += await CopyDirectoryRecursiveWithRetryAsync(dir, Path.Combine(destDir, Path.GetFileName(dir)), totalBytes, progress, state, skippedFiles, delayAsync);
             }
 
             return totalCopiedHere;
@@ -177,8 +175,7 @@ namespace DraneRia.Core.Services
             // The result is clamped to 0..100 because rollbacks and a size estimate that differs
             // from the bytes actually copied can push the ratio outside that range. A zero total
             // reports 100, which avoids division by zero for an empty tree.
-            var percent = total > 0 ? (int)Math.Min(Math.Max(completed * 100 / total, 0), 100) : 100;
-            progress.Report(percent);
+            progress.Report(total > 0 ? (int)Math.Min(Math.Max(completed * 100 / total, 0), 100) : 100);
         }
 
         // Best-effort — orphan files on an unreachable destination are still tolerated by the caller.

@@ -447,8 +447,7 @@ namespace DraneRia.UI.Forms
         {
             // The "All" tab uses the same sentinel text as the combo boxes, so this returns the
             // type text unchanged.
-            string label = type == AllOption ? AllOption : type;
-            return $"{label} {count}";
+            return $"{type} {count}";
         }
 
         private static void ApplyRoundedRegion(Control control, int radius)

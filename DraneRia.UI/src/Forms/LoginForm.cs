@@ -521,8 +521,7 @@ namespace DraneRia.UI.Forms
             }
 
             int inputTop = 25;
-            int boxWidth = 414 - (trailing == null ? 0 : 34);
-            box.Width = boxWidth;
+            box.Width = 414 - (trailing == null ? 0 : 34);
             box.Location = new Point(26, inputTop + Math.Max(0, (40 - box.PreferredHeight) / 2));
             block.Controls.Add(box);
 

@@ -770,7 +770,7 @@ namespace DraneRia.UI.Forms
 
         private Control BuildBody()
         {
-            var tableLayout = new TableLayoutPanel
+            return new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
                 ColumnCount = 2,
@@ -782,8 +782,6 @@ namespace DraneRia.UI.Forms
                     { BuildContentHost(), 1, 0 }
                 }
             };
-
-            return tableLayout;
         }
 
         private Control BuildLicenseBannerPanel()
@@ -1318,8 +1316,7 @@ namespace DraneRia.UI.Forms
             };
 
             // Single line: copyright, separator, product link, separator, version.
-            Label copyrightLabel = PlainText(AppInfo.CopyrightDisplay, boldFont, AppColors.Ink);
-            leftInfo.Controls.Add(copyrightLabel);
+            leftInfo.Controls.Add(PlainText(AppInfo.CopyrightDisplay, boldFont, AppColors.Ink));
             leftInfo.Controls.Add(Separator());
 
             var brandLink = FooterLink("backupsuite.example", "https://backupsuite.example");

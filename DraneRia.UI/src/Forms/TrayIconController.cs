@@ -357,8 +357,7 @@ public sealed class TrayIconController : IDisposable
         graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
         graphics.DrawImage(BrandMark, new Rectangle(0, 0, 32, 32));
 
-        var iconHandle = bitmap.GetHicon();
-        return Icon.FromHandle(iconHandle);
+        return Icon.FromHandle(bitmap.GetHicon());
     }
 
     public void Dispose()

@@ -56,12 +56,12 @@ SELECT last_insert_rowid();";
                 // An unset timestamp becomes local DateTime.Now, so stored times and Search's day
                 // bounds are both local time.
                 command.Parameters.AddWithValue("$EventDateTime", (object)(entry.EventDateTime == default ? DateTime.Now : entry.EventDateTime));
-                command.Parameters.AddWithValue("$EventType", (object)entry.EventType);
+                command.Parameters.AddWithValue("$EventType", entry.EventType);
 
                 // Caps for the fields that might hold unbounded content
                 command.Parameters.AddWithValue("$EventDetails", (object)CapForStorage(entry.EventDetails, EventLogFieldLimits.EventDetailsMaxLength) ?? DBNull.Value);
                 command.Parameters.AddWithValue("$ActionRequired", (object)CapForStorage(entry.ActionRequired, 2000) ?? DBNull.Value);
-                command.Parameters.AddWithValue("$OperationType", (object)entry.OperationType);
+                command.Parameters.AddWithValue("$OperationType", entry.OperationType);
                 command.Parameters.AddWithValue("$DetailLogFilePath", (object)entry.DetailLogFilePath ?? DBNull.Value);
 
                 long newEventId = (long)command.ExecuteScalar();
