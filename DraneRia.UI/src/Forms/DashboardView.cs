@@ -13,8 +13,8 @@ using System.Windows.Forms;
 namespace DraneRia.UI.Forms
 {
     /// <summary>
-    /// Dashboard view listing configured backup jobs (FR-002.1) and, once any
-    /// job has run, the dashboard statistic cards (FR-002.2.2, 12.7).
+    /// Dashboard view listing configured backup jobs and, once any
+    /// job has run, the dashboard statistic cards.
     /// </summary>
     public sealed class DashboardView : UserControl
     {
@@ -43,7 +43,7 @@ namespace DraneRia.UI.Forms
         private int? _pendingClickJobId;
         private int _totalJobsAllUnfiltered;
 
-        // Stat-card row (FR-002.2.2, 12.7)
+        // Stat-card row
         private readonly StatCard _totalJobsCard;
         private readonly StatCard _successRateCard;
         private readonly StatCard _failedCard;
@@ -695,7 +695,7 @@ namespace DraneRia.UI.Forms
             // search match" state, so it has to be set before ReloadJobListPage runs.
             _totalJobsAllUnfiltered = summary.TotalJobs;
 
-            // Stat row (FR-002.2.2)
+            // Stat row
             _totalJobsCard.SetValue(summary.TotalJobs.ToString(), AppColors.Ink);
             _successRateCard.SetValue($"{Math.Round(summary.SuccessRatePercent)}%", AppColors.Teal);
             // The count turns red only when at least one job has failed.

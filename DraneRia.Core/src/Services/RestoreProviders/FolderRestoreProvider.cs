@@ -9,10 +9,10 @@ using System.Threading.Tasks;
 namespace DraneRia.Core.Services.RestoreProviders
 {
     /// <summary>
-    /// Phase-1 restore provider for a FOLDER job — copies (a.k.a.
+    /// Restore provider for a FOLDER job — copies (a.k.a.
     /// retrieves) a previously-archived local file or folder back to
     /// <see cref="FolderRestoreRequest.DestinationFolder"/>, creating
-    /// any missing directories as needed (spec: "Retrieve to Folder").
+    /// any missing directories as needed.
     /// </summary>
     public sealed class FolderRestoreProvider
     {

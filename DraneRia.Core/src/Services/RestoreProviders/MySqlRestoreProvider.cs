@@ -12,7 +12,7 @@ using MySqlConnector;
 namespace DraneRia.Core.Services.RestoreProviders
 {
     /// <summary>
-    /// Phase-1 restore provider for a MYSQL job — mirror image of
+    /// Restore provider for a MYSQL job — mirror image of
     /// <see cref="MySqlBackupProvider"/>: reads the <c>.sql</c> dump
     /// (extracting it out of the <c>.zip</c> into a staging folder under
     /// the job's standard Destination Folder first, if the job was
