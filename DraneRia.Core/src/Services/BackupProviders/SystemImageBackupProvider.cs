@@ -23,7 +23,6 @@ public sealed class SystemImageBackupProvider : IBackupProvider
         var stopwatch = Stopwatch.StartNew();
         string? tempOutputFile = null;
         string? tempScriptFile = null;
-        var passwordEnvVarSet = false;
 
         try
         {
@@ -44,21 +43,11 @@ public sealed class SystemImageBackupProvider : IBackupProvider
                 {
                     throw new ArgumentException("The network password cannot contain double quotes or line breaks.");
                 }
-
-                Environment.SetEnvironmentVariable(PasswordEnvVarName, networkPassword, EnvironmentVariableTarget.Process);
-                passwordEnvVarSet = true;
             }
 
             tempOutputFile = Path.Combine(Path.GetTempPath(), $"teltalix_wbadmin_output_{Guid.NewGuid():N}.txt");
             var wbadminArguments = BuildWbadminArguments(job, networkPassword is not null);
-            tempScriptFile = WriteElevationScript(wbadminArguments, tempOutputFile);
-            if (networkPassword is not null)
-            {
-                File.WriteAllText(tempScriptFile,
-                    "@echo off" + Environment.NewLine +
-                    "set \"" + PasswordEnvVarName + "=" + networkPassword.Replace("%", "%%") + "\"" + Environment.NewLine +
-                    File.ReadAllText(tempScriptFile));
-            }
+            tempScriptFile = WriteElevationScript(wbadminArguments, networkPassword, tempOutputFile);
 
             progress?.Report(-1);
 
@@ -130,11 +119,6 @@ public sealed class SystemImageBackupProvider : IBackupProvider
         finally
         {
             // Best-effort cleanup only; failures to delete the temporary files are swallowed.
-            if (passwordEnvVarSet)
-            {
-                Environment.SetEnvironmentVariable(PasswordEnvVarName, null, EnvironmentVariableTarget.Process);
-            }
-
             TryDelete(tempScriptFile);
             TryDelete(tempOutputFile);
         }
@@ -167,11 +151,13 @@ public sealed class SystemImageBackupProvider : IBackupProvider
 
     // A minimal cmd script, not the arguments themselves, is what gets elevated: Verb="runas"/
     // UseShellExecute=true cannot reliably take an arbitrary inline command line, but launching a
-    // fixed, already-written script path works.
-    private static string WriteElevationScript(string wbadminArguments, string outputFilePath)
+    // fixed, already-written script path works. The elevated process does not inherit this
+    // process's environment, so the script sets the password variable itself.
+    private static string WriteElevationScript(string wbadminArguments, string? networkPassword, string outputFilePath)
     {
         var scriptPath = Path.Combine(Path.GetTempPath(), $"teltalix_wbadmin_run_{Guid.NewGuid():N}.cmd");
         var script = "@echo off" + Environment.NewLine +
+                     (networkPassword is null ? string.Empty : "set \"" + PasswordEnvVarName + "=" + networkPassword.Replace("%", "%%") + "\"" + Environment.NewLine) +
                      "wbadmin.exe " + wbadminArguments + " > \"" + outputFilePath + "\" 2>&1" + Environment.NewLine;
         File.WriteAllText(scriptPath, script);
         return scriptPath;
