@@ -121,6 +121,30 @@ namespace JalmeVex
             // The new files were copied, but the relaunch never confirmed a stable process.
             LogFailure("The updated application failed to start (it crashed or exited immediately after relaunch). " +
                        "Rolling back to the previous version...");
+            // The shell may still bring the new version up after the watch window. It is looked
+            // for over one more window and stopped, so its locked files cannot break the rollback.
+            DateTime lateStartDeadline = DateTime.UtcNow + RelaunchWatchWindow;
+            while (DateTime.UtcNow < lateStartDeadline)
+            {
+                using (Process lateStart = FindProcessByExePath(Path.Combine(installDirectory, MainAppExeFileName)))
+                {
+                    if (lateStart != null)
+                    {
+                        try
+                        {
+                            lateStart.Kill();
+                            lateStart.WaitForExit();
+                        }
+                        catch (InvalidOperationException)
+                        {
+                            // It exited between the lookup and the kill.
+                        }
+                        break;
+                    }
+                }
+                Thread.Sleep(250);
+            }
+
             // The new files are still in place here, and the rollback replaces them with the
             // backup.
             RollbackAndRelaunchOldVersion(installDirectory, backupDirectory);

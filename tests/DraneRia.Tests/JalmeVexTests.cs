@@ -45,6 +45,35 @@ public class JalmeVexTests : IDisposable
         Assert.Contains("Rolled back application files to the previous version.", FailureLog);
     }
 
+    [Fact]
+    public void ANewVersionThatAppearsAfterTheWatchWindowIsStoppedBeforeTheRollback()
+    {
+        File.Copy("/bin/sleep", Path.Combine(_install, "Dorrarel.exe"), overwrite: true);
+        File.Copy("/bin/sleep", Path.Combine(_staging, "Dorrarel.exe"));
+        File.WriteAllText(Path.Combine(_staging, "New.dll"), "new");
+        string shell = Path.Combine(_root, "shell");
+        string pidFile = Path.Combine(_root, "launched.pid");
+        Directory.CreateDirectory(shell);
+        // Like explorer.exe, the shell hands the start off and returns; the program comes up 6 s later.
+        File.WriteAllText(Path.Combine(shell, "explorer.exe"), $"#!/bin/sh\nexec >/dev/null 2>&1\n( sleep 6; sh -c 'echo $PPID' >> '{pidFile}'; exec \"$1\" 20 ) &\n");
+        Process.Start("chmod", "+x " + Path.Combine(shell, "explorer.exe"))!.WaitForExit();
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", shell + ":" + path);
+        try
+        {
+            Assert.Equal(1, RunUpdater(_staging, _install, "0"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+
+        string stat = "/proc/" + File.ReadAllLines(pidFile)[0] + "/stat";
+        Assert.False(File.Exists(stat) && !File.ReadAllText(stat).Split(')')[1].Trim().StartsWith("Z"), "the late start is still running");
+        Assert.Contains("Rolled back application files to the previous version.", FailureLog);
+        Assert.False(File.Exists(Path.Combine(_install, "New.dll")));
+    }
+
     private int RunUpdater(params string[] args)
     {
         string exe = Path.Combine(_install, "JalmeVex.exe");
